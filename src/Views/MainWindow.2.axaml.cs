@@ -1,0 +1,6 @@
+namespace Cynovik.RemoteManager.Views {
+    using Avalonia.Controls;
+
+    public partial class MainWindow : Window {
+    }
+}

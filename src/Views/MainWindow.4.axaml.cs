@@ -1,0 +1,97 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Cynovik.RemoteManager.Models;
+
+namespace Cynovik.RemoteManager.Views;
+
+public partial class MainWindow : Window
+{
+    private static Grid BuildConnectionEditor()
+    {
+        Grid grid = new Grid();
+        // Seven Auto rows hold fields 0–6; the trailing star row absorbs leftover height so the
+        // fields stay packed at the top.
+        grid.RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto,Auto,Auto,*");
+        grid.ColumnDefinitions = new ColumnDefinitions("90,*");
+        grid.ColumnSpacing = 12.0;
+        grid.RowSpacing = 10.0;
+
+        AddLabel(grid, "Name:", 0);
+        AddTextBox(grid, 0, "Editor_Name");
+
+        AddLabel(grid, "Host:", 1);
+        TextBox hostBox = AddTextBox(grid, 1, "Editor_Host");
+        hostBox.PlaceholderText = "server[:port]";
+
+        AddLabel(grid, "Domain:", 2);
+        AddTextBox(grid, 2, "Editor_Domain");
+
+        AddLabel(grid, "Username:", 3);
+        AddTextBox(grid, 3, "Editor_Username");
+
+        AddLabel(grid, "Password:", 4);
+        ConnectionPasswordField passwordField = new ConnectionPasswordField();
+        grid.Children.Add(passwordField);
+        Grid.SetRow(passwordField, 4);
+        Grid.SetColumn(passwordField, 1);
+        passwordField.Bind(ConnectionPasswordField.TextProperty, new Binding("Editor_Password", BindingMode.TwoWay));
+
+        AddLabel(grid, "Notes:", 5);
+        TextBox notesBox = AddTextBox(grid, 5, "Editor_Notes");
+        notesBox.AcceptsReturn = true;
+        notesBox.Height = 120.0;
+
+        TextBlock groupLabel = new TextBlock();
+        grid.Children.Add(groupLabel);
+        Grid.SetRow(groupLabel, 6);
+        groupLabel.Text = "Group:";
+
+        ComboBox groupBox = new ComboBox();
+        grid.Children.Add(groupBox);
+        Grid.SetRow(groupBox, 6);
+        Grid.SetColumn(groupBox, 1);
+        // Resolved through the element named "Root", so the window must contain an element with
+        // that name or the list stays empty.
+        groupBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.GroupOptions") { ElementName = "Root" });
+        groupBox.PlaceholderText = "Ungrouped";
+        // The selection round-trips as the chosen item's Id, not the item itself. When
+        // Editor_GroupId matches no item, nothing is selected and "Ungrouped" shows.
+        groupBox.Bind(ComboBox.SelectedValueProperty, new Binding("Editor_GroupId", BindingMode.TwoWay));
+        groupBox.SelectedValueBinding = new Binding("Id");
+        // The template ignores its item argument; DisplayText binds through the item's
+        // DataContext.
+        groupBox.ItemTemplate = new FuncDataTemplate<GroupChoice>((choice, _) => BuildGroupChoiceItem());
+
+        return grid;
+    }
+
+    private static Control BuildGroupChoiceItem()
+    {
+        TextBlock textBlock = new TextBlock();
+        textBlock.Bind(TextBlock.TextProperty, new Binding("DisplayText"));
+        return textBlock;
+    }
+
+    private static void AddLabel(Grid grid, string text, int row)
+    {
+        TextBlock label = new TextBlock();
+        grid.Children.Add(label);
+        Grid.SetRow(label, row);
+        Grid.SetColumn(label, 0);
+        label.Text = text;
+    }
+
+    /// <summary>
+    /// Returned so callers can adjust the box after it is bound.
+    /// </summary>
+    private static TextBox AddTextBox(Grid grid, int row, string path)
+    {
+        TextBox textBox = new TextBox();
+        grid.Children.Add(textBox);
+        Grid.SetRow(textBox, row);
+        Grid.SetColumn(textBox, 1);
+        textBox.Bind(TextBox.TextProperty, new Binding(path, BindingMode.TwoWay));
+        return textBox;
+    }
+}
