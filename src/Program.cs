@@ -77,11 +77,11 @@ public static class Program
                 var auth = sp.GetRequiredService<IAuthService>();
                 var server = cfg.Settings.Storage.Mode == StorageMode.Server;
                 return new UpdateContext(
-                    Server: server,
+                    IsServer: server,
                     IsAdmin: auth.CurrentUser?.Role == UserRole.Admin,
                     ClientVersion: typeof(App).Assembly.GetName().Version!.ToString(3),
-                    ServerUrl: cfg.Settings.Storage.Server.BaseUrl,
-                    FetchApiInfo: server
+                    ServerOrigin: cfg.Settings.Storage.Server.BaseUrl,
+                    GetServerInfo: server
                         ? async ct => await sp.GetRequiredService<ServerApiSession>().GetJsonAsync<Core.ApiUpdateInfo>("/admin/update-info", ct)
                             ?? throw new InvalidOperationException("Missing API version information.")
                         : null,
@@ -122,6 +122,15 @@ public static class Program
         if (publish)
             UseServices(provider);
         return provider;
+    }
+
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        // A server connection file opened with the program (for example by double-clicking it) is
+        // imported at start.
+        ConnectionFilePath = args.FirstOrDefault(a => a.EndsWith(ServerConnectionFile.Extension, StringComparison.OrdinalIgnoreCase));
+        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
 
     internal static void UseServices(IServiceProvider services) => Services = services;

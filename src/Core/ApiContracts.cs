@@ -32,3 +32,14 @@ public sealed record ApiBootstrapAdminResponse(bool Success, string? Error = nul
 public sealed record ApiGroupDto(Guid Id, string Name, byte[]? RowVersion);
 
 public sealed record ApiGroupSaveResponse(bool Success, string? Error = null, ApiGroupDto? Group = null);
+
+public enum ApiUserRole
+{
+    Standard = 0,
+    Admin = 1,
+}
+
+/// <summary>
+/// The session to end is the one the bearer token names, so the body carries nothing.
+/// </summary>
+public sealed record ApiSignOutRequest;

@@ -91,11 +91,32 @@ public sealed class ServerSettings
     /// <summary>
     /// Unlike the other nested settings, Trust is null unless set.
     /// </summary>
-    public ServerTrust Trust { get; set; }
+    public ServerTrust? Trust { get; set; }
 }
 
 public sealed class ServerTrust
 {
     public string Origin { get; set; } = "";
     public string PublicKeySha256 { get; set; } = "";
+}
+
+public enum StorageMode
+{
+    Local = 0,
+    Server,
+}
+
+public enum SqlAuth
+{
+    SqlLogin = 0,
+    WindowsSso,
+}
+
+/// <summary>
+/// In the order the Windows launcher choices list them.
+/// </summary>
+public enum WindowsRdpClient
+{
+    WindowsMstsc = 0,
+    FreeRdp = 1,
 }

@@ -69,3 +69,13 @@ public sealed class User
     [NotMapped]
     public bool EnforceConnectionAssignments { get; set; }
 }
+
+/// <summary>
+/// User is the name the data layer gives the standard role; both names are one value.
+/// </summary>
+public enum UserRole
+{
+    Standard = 0,
+    User = Standard,
+    Admin = 1,
+}

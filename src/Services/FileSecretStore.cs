@@ -56,7 +56,7 @@ public sealed class FileSecretStore : ISecretStore
         }
     }
 
-    public (string user, string pass)? Get(string key)
+    public (string Username, string Password)? Get(string key)
     {
         // An unknown key returns null even if a matching credential exists.
         if (!_cache.TryGetValue(key, out var rec)) return null;

@@ -5,6 +5,16 @@ using System.Security.Authentication;
 
 namespace Cynovik.RemoteManager.Services;
 
+public enum LoginFailureKind
+{
+    Tls,
+    Connection,
+    Timeout,
+    Protocol,
+    ServerResponse,
+    Unexpected,
+}
+
 public static class LoginFailurePolicy
 {
     public static string Message(LoginFailureKind kind, int? statusCode = null)

@@ -131,14 +131,14 @@ public sealed class ServerApiSession
 
     private void LoadSavedToken()
     {
-        string? token = _secrets.Get(_tokenKey)?.Secret;
+        string? token = _secrets.Get(_tokenKey)?.Password;
         if (!string.IsNullOrWhiteSpace(token))
         {
             SetToken(token);
         }
 
         // The refresh token is loaded even when no access token was found, and may be null.
-        RefreshToken = _secrets.Get(_refreshKey)?.Secret;
+        RefreshToken = _secrets.Get(_refreshKey)?.Password;
     }
 
     private async Task<HttpResponseMessage> SendWithRefreshAsync(

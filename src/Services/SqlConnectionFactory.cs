@@ -28,7 +28,7 @@ public static class SqlConnectionFactory
             ConnectTimeout = overrideTimeoutSeconds ?? cfg.CommandTimeoutSeconds
         };
 
-        if (cfg.Auth == SqlAuthMode.WindowsSso)
+        if (cfg.Auth == SqlAuth.WindowsSso)
         {
             // Integrated auth — connection uses the current Windows identity,
             // no password is stored and no SQL login is needed.

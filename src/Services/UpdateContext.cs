@@ -11,5 +11,5 @@ public sealed record UpdateContext(
     bool IsAdmin,
     string ClientVersion,
     string ServerOrigin,
-    Func<CancellationToken, Task<ApiUpdateInfo>> GetServerInfo,
+    Func<CancellationToken, Task<ApiUpdateInfo>>? GetServerInfo,
     string MinimumServerVersion = "0.0.0");

@@ -53,7 +53,7 @@ public sealed class UpdateService : IDisposable
             ApiUpdateInfo? info = null;
             if (context.IsServer)
             {
-                try { info = await context.GetServerInfo(linked.Token); }
+                try { info = await context.GetServerInfo!(linked.Token); }
                 catch { return new(true, false, manual ? "Could not check the server version and licence. Try again later." : ""); }
                 if (info is null || !ReleaseManifest.TryVersion(info.ServerVersion, out _) || !ReleaseManifest.TryVersion(info.MinimumClientVersion, out _))
                     return new(true, false, manual ? "The API did not provide valid version information." : "");

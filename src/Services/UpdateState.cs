@@ -13,6 +13,12 @@ public sealed class UpdateState
     public Dictionary<string, DateTimeOffset> Reminders { get; set; } = new();
 }
 
+public interface IUpdateStateStore
+{
+    UpdateState Load();
+    void Save(UpdateState state);
+}
+
 public sealed class UpdateStateStore : IUpdateStateStore
 {
     private readonly string _path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cynovik", "RemoteManager", "updates.json");

@@ -2,7 +2,6 @@ using System.Text.Json;
 using Avalonia.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using Cynovik.RemoteManager.Models;
-using Cynovik.RemoteManager.Storage.LocalJson;
 using Cynovik.RemoteManager.ViewModels;
 using Cynovik.RemoteManager.Views;
 
@@ -45,7 +44,7 @@ public static class WorkspaceTransition
                 pendingConfig = new WorkspaceCandidateConfig(activeConfig, settings.CreateServerCandidate());
                 // The candidate is built from uncommitted settings, so the active workspace and
                 // its stored settings stay unchanged through sign-in and the probe.
-                candidate = Program.CreateServices(pendingConfig, createRemoteManager: false);
+                candidate = Program.CreateServices(pendingConfig, publish: false);
                 var auth = candidate.GetRequiredService<IAuthService>();
                 var login = new LoginWindow(new LoginViewModel(auth));
                 login.SetConnectionContext(pendingConfig.Settings.Storage.Server.BaseUrl, true);
@@ -127,7 +126,7 @@ public static class WorkspaceTransition
             var localSettings = JsonSerializer.Deserialize<AppSettings>(JsonSerializer.Serialize(config.Settings))!;
             localSettings.Storage.Mode = StorageMode.Local;
             var replacementConfig = new WorkspaceCandidateConfig(config, localSettings);
-            var candidate = Program.CreateServices(replacementConfig, createRemoteManager: false);
+            var candidate = Program.CreateServices(replacementConfig, publish: false);
             try
             {
                 var replacement = candidate.GetRequiredService<MainWindow>();

@@ -547,7 +547,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         _licenseAuthority = licenseAuthority;
     }
 
-    public async Task LoadAsync(CancellationToken ct)
+    public async Task LoadAsync(CancellationToken ct = default)
     {
         // LoadAsync clears the one-time sign-in display. Because CreateUserAsync reloads on
         // success, SetTotpResult has to be called after CreateUserAsync returns, or the secret is
@@ -894,9 +894,9 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         OnPropertyChanged(nameof(CanSaveUserAssignments));
     }
 
-    public Task RefreshGroupsAsync(CancellationToken ct) => LoadGroupsAsync(ct);
+    public Task RefreshGroupsAsync(CancellationToken ct = default) => LoadGroupsAsync(ct);
 
-    public async Task<OperationResult> CreateGroupAsync(string name, CancellationToken ct)
+    public async Task<OperationResult> CreateGroupAsync(string name, CancellationToken ct = default)
     {
         var trimmed = name.Trim();
         if (string.IsNullOrWhiteSpace(trimmed))
@@ -928,7 +928,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         }
     }
 
-    public async Task<OperationResult> RenameGroupAsync(Group? group, string newName, CancellationToken ct)
+    public async Task<OperationResult> RenameGroupAsync(Group? group, string newName, CancellationToken ct = default)
     {
         if (group == null)
         {
@@ -975,7 +975,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         }
     }
 
-    public async Task<OperationResult> DeleteGroupAsync(Group? group, CancellationToken ct)
+    public async Task<OperationResult> DeleteGroupAsync(Group? group, CancellationToken ct = default)
     {
         if (group == null)
         {
@@ -1003,7 +1003,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         }
     }
 
-    public async Task<bool> BeginCreateConnectionAsync(CancellationToken ct)
+    public async Task<bool> BeginCreateConnectionAsync(CancellationToken ct = default)
     {
         // Groups are reloaded first so the group picker for the new draft is current.
         await LoadGroupsAsync(ct);
@@ -1114,7 +1114,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         }
     }
 
-    public async Task<OperationResult> DeleteConnectionAsync(CancellationToken ct)
+    public async Task<OperationResult> DeleteConnectionAsync(CancellationToken ct = default)
     {
         if (SelectedConnection == null)
         {
@@ -1239,7 +1239,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         }
     }
 
-    public async Task<LicenseOperationResult> ImportLicenseAsync(string filePath, CancellationToken ct)
+    public async Task<LicenseOperationResult> ImportLicenseAsync(string filePath, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(filePath))
         {
@@ -1278,13 +1278,13 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         return result;
     }
 
-    public Task<ConnectionUserAssignments> GetConnectionUserAssignmentsAsync(Guid connectionId, CancellationToken ct)
+    public Task<ConnectionUserAssignments> GetConnectionUserAssignmentsAsync(Guid connectionId, CancellationToken ct = default)
         => _adminService.GetConnectionUserAssignmentsAsync(connectionId, ct);
 
     public async Task<OperationResult> SaveConnectionUserAssignmentsAsync(
         Guid connectionId,
         IEnumerable<Guid> userIds,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var result = await _adminService.SaveConnectionUserAssignmentsAsync(connectionId, userIds, ct);
         if (result.Success)
@@ -1299,7 +1299,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         Guid connectionId,
         IEnumerable<Guid> userIds,
         ConnectionCloneOptions options,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var result = await _adminService.CloneConnectionForUsersAsync(connectionId, userIds, options, ct);
         if (result.Success)

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
-using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -43,11 +42,11 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     /// compare IsAll as well as Id.
     /// </summary>
     public System.Collections.Generic.IEnumerable<GroupChoice> ConnectionGroups =>
-        new[] { new GroupChoice(null, "Ungrouped", isAll: false) }
-            .Concat(Groups.Select(g => new GroupChoice(g.Id, g.Name, isAll: false)));
+        new[] { new GroupChoice(null, "Ungrouped", IsAll: false) }
+            .Concat(Groups.Select(g => new GroupChoice(g.Id, g.Name, IsAll: false)));
 
     public System.Collections.Generic.IEnumerable<GroupChoice> GroupFilters =>
-        new[] { new GroupChoice(null, "All connections", isAll: true) }
+        new[] { new GroupChoice(null, "All connections", IsAll: true) }
             .Concat(ConnectionGroups);
 
     private GroupChoice? _selectedGroup;

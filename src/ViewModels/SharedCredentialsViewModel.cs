@@ -148,7 +148,7 @@ public sealed class SharedCredentialsViewModel : INotifyPropertyChanged, IDispos
         await LoadSelectedAsync();
     }
 
-    public async Task<OperationResult> SaveAsync(CancellationToken ct)
+    public async Task<OperationResult> SaveAsync(CancellationToken ct = default)
     {
         if (Draft is null) return OperationResult.Fail("Select or create a credential first.");
         // Saves never overlap a load or another save.
@@ -175,7 +175,7 @@ public sealed class SharedCredentialsViewModel : INotifyPropertyChanged, IDispos
         finally { IsBusy = false; }
     }
 
-    public async Task DeleteAsync(CancellationToken ct)
+    public async Task DeleteAsync(CancellationToken ct = default)
     {
         if (Draft is null || Draft.Id == Guid.Empty || IsBusy) return;
         IsBusy = true;

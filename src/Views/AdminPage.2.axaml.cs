@@ -10,11 +10,6 @@ namespace Cynovik.RemoteManager.Views;
 
 public partial class AdminPage : UserControl
 {
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildUserSummary()
     {
         var border = new Border

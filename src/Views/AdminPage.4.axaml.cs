@@ -134,6 +134,10 @@ public partial class AdminPage : UserControl
         return grid;
     }
 
+    private static Control BuildGroupChoiceTemplate() => new TextBlock { [!TextBlock.TextProperty] = new Binding("Name") };
+
+    private static Control BuildSharedCredentialTemplate() => new TextBlock { [!TextBlock.TextProperty] = new Binding("Name") };
+
     /// <summary>
     /// Returns the label so callers can bind its visibility or change its alignment.
     /// </summary>

@@ -65,6 +65,13 @@ namespace Cynovik.RemoteManager.Views
                 return border;
             }
 
+            public static object Build_10(System.IServiceProvider serviceProvider)
+            {
+                var nameText = new TextBlock();
+                nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+                return nameText;
+            }
+
             public static object Build_9(System.IServiceProvider serviceProvider)
             {
                 // Five rows, one per field, plus a fixed 90-pixel label column. Controls that

@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         grid.Children.Add(passwordField);
         Grid.SetRow(passwordField, 4);
         Grid.SetColumn(passwordField, 1);
-        passwordField.Bind(ConnectionPasswordField.TextProperty, new Binding("Editor_Password", BindingMode.TwoWay));
+        passwordField.Bind(ConnectionPasswordField.TextProperty, new Binding("Editor_Password") { Mode = BindingMode.TwoWay });
 
         AddLabel(grid, "Notes:", 5);
         TextBox notesBox = AddTextBox(grid, 5, "Editor_Notes");
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
         groupBox.PlaceholderText = "Ungrouped";
         // The selection round-trips as the chosen item's Id, not the item itself. When
         // Editor_GroupId matches no item, nothing is selected and "Ungrouped" shows.
-        groupBox.Bind(ComboBox.SelectedValueProperty, new Binding("Editor_GroupId", BindingMode.TwoWay));
+        groupBox.Bind(ComboBox.SelectedValueProperty, new Binding("Editor_GroupId") { Mode = BindingMode.TwoWay });
         groupBox.SelectedValueBinding = new Binding("Id");
         // The template ignores its item argument; DisplayText binds through the item's
         // DataContext.
@@ -91,7 +91,7 @@ public partial class MainWindow : Window
         grid.Children.Add(textBox);
         Grid.SetRow(textBox, row);
         Grid.SetColumn(textBox, 1);
-        textBox.Bind(TextBox.TextProperty, new Binding(path, BindingMode.TwoWay));
+        textBox.Bind(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay });
         return textBox;
     }
 }

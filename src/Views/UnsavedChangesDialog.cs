@@ -5,6 +5,17 @@ using Avalonia.Media;
 
 namespace Cynovik.RemoteManager.Views;
 
+/// <summary>
+/// Stay and Cancel are one value, the default, so closing the dialog keeps the user on the page.
+/// </summary>
+public enum UnsavedChangesChoice
+{
+    Cancel = 0,
+    Stay = Cancel,
+    Discard,
+    Save,
+}
+
 public sealed class UnsavedChangesDialog : Window
 {
     public UnsavedChangesDialog()

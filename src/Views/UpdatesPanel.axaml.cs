@@ -29,7 +29,7 @@ public partial class UpdatesPanel : UserControl
     {
         // Handlers do nothing unless the DataContext is an UpdatesViewModel.
         if (DataContext is UpdatesViewModel vm)
-            await vm.CheckAsync(forceIgnoreSkip: true);
+            await vm.CheckAsync(manual: true);
     }
 
     private void OnDownloads(object? sender, RoutedEventArgs e)
