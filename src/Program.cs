@@ -99,7 +99,7 @@ public static class Program
                     // UseShellExecute must be true to open a URL in the default browser. Without
                     // it, .NET tries to run the URL as an executable.
                     System.Diagnostics.Process.Start(
-                        new System.Diagnostics.ProcessStartInfo("https://www.remote-tools.example/downloads") { UseShellExecute = true });
+                        new System.Diagnostics.ProcessStartInfo(UpdateService.DownloadsUrl) { UseShellExecute = true });
                 });
         });
 

@@ -45,7 +45,7 @@ public sealed class UpdatesViewModel : INotifyPropertyChanged
         try
         {
             _notice = await _service.CheckAsync(_context(), manual, ct);
-            Message = _notice.Available ? _notice.Message : "";
+            Message = _notice.Message;
         }
         catch
         {
@@ -60,7 +60,7 @@ public sealed class UpdatesViewModel : INotifyPropertyChanged
         if (!HasUpdate) return;
         try { _openDownloads(); }
         catch
-        { Message = "Open https://www.cynovik.example/downloads in your browser to view the release."; }
+        { Message = $"Open {UpdateService.DownloadsUrl} in your browser to view the release."; }
         Changed();
     }
 

@@ -29,7 +29,8 @@ public static class TestProfile
     {
         Home = Directory.CreateTempSubdirectory("rm-test-").FullName;
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        // Made before use: .NET answers an empty path for a config folder that does not exist.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, ".config")).FullName);
         return Home;
     }
 
