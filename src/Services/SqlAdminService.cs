@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
+using Cynovik.RemoteManager.Core;
 using Cynovik.RemoteManager.Models;
 using Cynovik.RemoteManager.Storage;
 
@@ -37,43 +38,60 @@ public sealed class SqlAdminService : IAdminService
 
     public bool IsEnabled => true;
 
+    public bool SupportsAudit => true;
+
+    /// <summary>
+    /// This back-end holds no RDM reader, so the import is not offered and a request is refused.
+    /// </summary>
+    public bool SupportsRdmImport => false;
+
+    /// <summary>
+    /// Newest first. The first page fixes the snapshot; later pages and the export pass it back, so
+    /// events written in between do not shift the pages.
+    /// </summary>
+    public async Task<ApiAuditPage> GetAuditAsync(ApiAuditQuery query, CancellationToken ct)
+    {
+        var snapshotUtc = query.SnapshotUtc ?? DateTime.UtcNow;
+        await EnsureInitializedAsync(ct);
+        await using var ctx = CreateContext();
+        var events = FilterAudit(ctx, query, snapshotUtc);
+        var total = await events.CountAsync(ct);
+        var page = await events.Skip((query.Page - 1) * query.PageSize).Take(query.PageSize).ToListAsync(ct);
+        return new ApiAuditPage(await AuditEventReader.SummariesAsync(ctx, page, ct), total, query.Page,
+            query.PageSize, snapshotUtc);
+    }
+
+    /// <summary>
+    /// Every matching event, whatever the page; more than 10,000 are refused.
+    /// </summary>
+    public async Task<ApiAuditExport> ExportAuditAsync(ApiAuditQuery query, CancellationToken ct)
+    {
+        var snapshotUtc = query.SnapshotUtc ?? DateTime.UtcNow;
+        await EnsureInitializedAsync(ct);
+        await using var ctx = CreateContext();
+        var events = FilterAudit(ctx, query, snapshotUtc);
+        if (await events.CountAsync(ct) > 10_000)
+            throw new InvalidOperationException("Exports are limited to 10,000 events. Narrow the filters.");
+        var rows = await events.ToListAsync(ct);
+        return new ApiAuditExport(AuditQueryPolicy.Csv(await AuditEventReader.SummariesAsync(ctx, rows, ct)), rows.Count);
+    }
+
+    public Task<ApiRdmImportResult> ImportRdmAsync(ApiRdmImportRequest request, CancellationToken ct)
+        => Task.FromResult(new ApiRdmImportResult(false, "RDM import is not available on this server.", false,
+            0, 0, 0, null, Array.Empty<ApiRdmImportRow>()));
+
     public async Task<AdminDashboard> LoadDashboardAsync(CancellationToken ct)
     {
         await EnsureInitializedAsync(ct);
-        await using var ctx = CreateContext();
-
-        var license = await ctx.Licenses.OrderBy(x => x.CreatedUtc).FirstOrDefaultAsync(ct);
+        // The refresh creates the licence row when none exists yet, so it is read after it.
         var status = await _licenseAuthority.RefreshAsync(ct);
-        License effectiveLicense;
-        if (license != null)
-        {
-            // A positive MaxSeats from the authority wins. An "unlimited" value keeps the stored
-            // total only while the license is valid; any other case shows 0. For example, MaxSeats
-            // 10 gives 10, and an invalid status with MaxSeats 0 gives 0.
-            effectiveLicense = license with
-            {
-                TotalSeats = status.MaxSeats > 0
-                    ? status.MaxSeats
-                    : status.IsValid && LicenseUserPolicy.MaxSeatsUnlimited(status.MaxSeats)
-                        ? license.TotalSeats
-                        : 0,
-                ValidUntilUtc = status.ValidUntilUtc ?? license.ValidUntilUtc
-            };
-        }
-        else
-        {
-            // With no license row, the dashboard shows the built-in allowance. This default is not
-            // saved.
-            effectiveLicense = new License
-            {
-                Name = "Default",
-                TotalSeats = LicenseUserPolicy.BuiltInSeatAllowance,
-                CreatedUtc = DateTime.UtcNow,
-                Enabled = true
-            };
-        }
+        await using var ctx = CreateContext();
+        var license = await ctx.Licenses.OrderBy(x => x.CreatedUtc).FirstOrDefaultAsync(ct);
 
+        // The seat lock belongs to a transaction, so the seats in use are counted inside one.
+        await using var transaction = await ctx.Database.BeginTransactionAsync(ct);
         await LicenseSeatLock.AcquireAsync(ctx, ct);
+        var assignedSeats = await LicenseSeatUsage.CountAsync(ctx, ct);
 
         var users = await ctx.Users.AsNoTracking()
             .OrderBy(u => u.Email)
@@ -92,30 +110,18 @@ public sealed class SqlAdminService : IAdminService
             })
             .ToListAsync(ct);
 
-        // Lists connections with stored credentials that lack a protocol or native port. The
-        // message names whichever of the two is missing, or both.
-        var missingQuickConnect = await ctx.Connections.AsNoTracking()
-            .Where(c => c.HasStoredCredentials)
-            .Where(c => c.PreferredProtocol == null || c.NativeProtocolPort == null)
-            .OrderBy(c => c.Name)
-            .Select(c => new ConnectionDataIssue(
-                c.Id,
-                c.Name,
-                "Quick-connect",
-                (c.PreferredProtocol == null && c.NativeProtocolPort == null)
-                    ? "Protocol and native port are not configured."
-                    : c.PreferredProtocol == null
-                        ? "Protocol is not configured."
-                        : "Native port is not configured."))
-            .ToListAsync(ct);
+        var connections = await ConnectionOptionsAsync(ctx, ct);
+        await transaction.CommitAsync(ct);
 
+        // A MaxSeats of zero is a licence without a seat cap.
         return new AdminDashboard(
-            new LicenseSummary(effectiveLicense.Name, effectiveLicense.TotalSeats, effectiveLicense.UsedSeats,
-                effectiveLicense.AvailableSeats, effectiveLicense.ValidUntilUtc, effectiveLicense.Enabled),
+            new LicenseSummary(license?.Id ?? Guid.Empty, status.CustomerId ?? "", status.Plan ?? "",
+                status.MaxSeats, assignedSeats, status.IssuedUtc, status.ExpiresUtc, status.Notes,
+                status.IsValid, status.Message ?? ""),
             users.Select(u => new UserSummary(u.Id, u.Email, u.DisplayName, u.Role, u.IsActive,
                 u.LicenseAssigned,
                 u.ConnectionCount, u.CreatedUtc, u.LastLoginUtc)).ToList(),
-            new AppDataHealth(missingQuickConnect));
+            connections);
     }
 
     public async Task<UserProvisionResult> CreateUserAsync(string email, string? displayName, UserRole role,
@@ -348,25 +354,15 @@ public sealed class SqlAdminService : IAdminService
         await EnsureInitializedAsync(ct);
         await using var ctx = CreateContext();
 
-        var users = await ctx.Users.AsNoTracking()
-            .OrderBy(u => u.Email)
-            .Select(u => new UserSummary(
-                u.Id,
-                u.Email,
-                u.DisplayName,
-                u.Role,
-                u.IsActive,
-                ctx.LicenseAssignments.Any(l => l.UserId == u.Id),
-                ctx.ConnectionAssignments.Count(ca => ca.UserId == u.Id),
-                u.CreatedUtc, u.LastLoginUtc))
-            .ToListAsync(ct);
+        // The options are the connections the user can be given, not the users.
+        var options = await ConnectionOptionsAsync(ctx, ct);
 
         var assigned = await ctx.ConnectionAssignments
             .Where(ca => ca.UserId == userId)
             .Select(ca => ca.ConnectionId)
             .ToListAsync(ct);
 
-        return new UserAssignments(users, assigned);
+        return new UserAssignments(options, assigned);
     }
 
     public async Task<OperationResult> SaveUserAssignmentsAsync(Guid userId, IEnumerable<Guid> connectionIds,
@@ -794,6 +790,18 @@ public sealed class SqlAdminService : IAdminService
         return new SqlDbContext(_connectionString);
     }
 
+    /// <summary>
+    /// Every connection by name, with its group's name or "Ungrouped".
+    /// </summary>
+    private static async Task<List<ConnectionSummary>> ConnectionOptionsAsync(SqlDbContext ctx, CancellationToken ct)
+    {
+        return await ctx.Connections.AsNoTracking()
+            .OrderBy(c => c.Name)
+            .Select(c => new ConnectionSummary(c.Id, c.Name,
+                ctx.Groups.Where(g => g.Id == c.GroupId).Select(g => g.Name).FirstOrDefault() ?? "Ungrouped"))
+            .ToListAsync(ct);
+    }
+
     private async Task EnsureInitializedAsync(CancellationToken ct)
     {
         // Double-checked under the gate so concurrent first calls initialise only once. The flag
@@ -827,6 +835,15 @@ public sealed class SqlAdminService : IAdminService
         await ctx.Licenses.AddAsync(license, ct);
         await ctx.SaveChangesAsync(ct);
         return license;
+    }
+
+    private static IQueryable<AuditEvent> FilterAudit(SqlDbContext ctx, ApiAuditQuery query, DateTime snapshotUtc)
+    {
+        var error = AuditQueryPolicy.Validate(query);
+        if (error != null) throw new ArgumentException(error, nameof(query));
+        return AuditQueryPolicy.Filter(ctx.AuditEvents.AsNoTracking(), query, snapshotUtc)
+            .OrderByDescending(e => e.CreatedUtc)
+            .ThenByDescending(e => e.Id);
     }
 
     private static string NormalizeEmail(string? email)
@@ -954,10 +971,19 @@ public sealed class SqlAdminService : IAdminService
             return new SharedCredentialSaveResult(
                 false,
                 "Shared credential version was not supplied.");
+        if (!isNew && !entity.RowVersion.AsSpan().SequenceEqual(edit.RowVersion))
+            return new SharedCredentialSaveResult(
+                false,
+                "The shared credential was modified by another administrator. Reload and try again.");
 
+        // The editor never receives the stored password, so a blank one keeps it.
+        var password = !isNew && string.IsNullOrEmpty(edit.Password)
+            ? _protector.Decrypt(new EncryptedCredential(entity.CredentialCiphertext, entity.CredentialNonce,
+                entity.CredentialTag, entity.CredentialKeyVersion))?.Password ?? string.Empty
+            : edit.Password;
         var encrypted = _protector.Encrypt(new PlainCredential(
             edit.Username.Trim(),
-            edit.Password));
+            password));
         // A null encryption result is reported to the user as a missing username.
         if (encrypted is null)
             return new SharedCredentialSaveResult(false, "Username is required.");
@@ -966,9 +992,13 @@ public sealed class SqlAdminService : IAdminService
         entity.CredentialNonce = encrypted.Nonce;
         entity.CredentialTag = encrypted.Tag;
         entity.CredentialKeyVersion = encrypted.KeyVersion;
+        entity.ModifiedUtc = DateTime.UtcNow;
 
         if (isNew)
+        {
+            entity.CreatedUtc = entity.ModifiedUtc;
             await ctx.SharedCredentials.AddAsync(entity, ct);
+        }
 
         try
         {
@@ -981,12 +1011,12 @@ public sealed class SqlAdminService : IAdminService
                 "The shared credential was modified by another administrator. Reload and try again.");
         }
 
-        return new SharedCredentialSaveResult(true);
+        return new SharedCredentialSaveResult(true, null, entity.Id);
     }
 
     public async Task<OperationResult> DeleteSharedCredentialAsync(
         Guid id,
-        byte[] rowVersion,
+        byte[]? rowVersion,
         CancellationToken ct)
     {
         await EnsureInitializedAsync(ct);
@@ -996,7 +1026,7 @@ public sealed class SqlAdminService : IAdminService
         if (entity is null)
             return OperationResult.Fail("Shared credential no longer exists.");
         // An empty row version is refused, so a delete always needs the version the client loaded.
-        if (rowVersion.Length == 0 ||
+        if (rowVersion is not { Length: > 0 } ||
             !entity.RowVersion.AsSpan().SequenceEqual(rowVersion))
         {
             return OperationResult.Fail(
