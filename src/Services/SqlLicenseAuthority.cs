@@ -292,7 +292,7 @@ public sealed class SqlLicenseAuthority : ILicenseAuthority
         license.Notes = payload.Notes;
     }
 
-    private VerificationResult VerifyPayload(string payloadJson, string signatureBase64)
+    internal VerificationResult VerifyPayload(string payloadJson, string signatureBase64)
     {
         if (string.IsNullOrWhiteSpace(signatureBase64))
             return VerificationResult.Fail("License signature missing.");
@@ -355,7 +355,7 @@ public sealed class SqlLicenseAuthority : ILicenseAuthority
         return VerificationResult.Ok(payload, canonicalJson, hex);
     }
 
-    private sealed record VerificationResult(
+    internal sealed record VerificationResult(
         bool Success,
         string? Error,
         LicensePayload? Payload,
@@ -370,7 +370,7 @@ public sealed class SqlLicenseAuthority : ILicenseAuthority
             => new(true, null, payload, canonicalJson, payloadHash, null);
     }
 
-    private sealed record SignedLicenseDocument(
+    internal sealed record SignedLicenseDocument(
         LicensePayload Payload,
         string PayloadCanonicalJson,
         string Signature,
@@ -427,7 +427,7 @@ public sealed class SqlLicenseAuthority : ILicenseAuthority
         }
     }
 
-    private sealed record LicensePayload
+    internal sealed record LicensePayload
     {
         [JsonPropertyName("customerId")]
         public string CustomerId { get; init; } = string.Empty;
