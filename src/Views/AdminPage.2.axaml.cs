@@ -46,7 +46,7 @@ public partial class AdminPage : UserControl
                     {
                         LabeledValue("Role: ", "Role"),
                         LabeledValue("Active: ", "IsActive"),
-                        LabeledValue("License: ", "License"),
+                        LabeledValue("License: ", "HasLicense"),
                         LabeledValue("Connections: ", "ConnectionCount")
                     }
                 },
@@ -55,8 +55,8 @@ public partial class AdminPage : UserControl
                     Orientation = Orientation.Horizontal,
                     Children =
                     {
-                        LabeledValue("Created: ", "CreatedAt"),
-                        LabeledValue("Last login: ", "LastLogin")
+                        LabeledValue("Created: ", "CreatedUtc"),
+                        LabeledValue("Last login: ", "LastLoginUtc")
                     }
                 }
             }
@@ -72,7 +72,7 @@ public partial class AdminPage : UserControl
         var text = new TextBlock { Margin = new Thickness(0, 4, 16, 0) };
         text.Inlines!.Add(new Run { Text = label });
         text.Inlines.Add(" ");
-        // Non-text values such as IsActive or CreatedAt are converted to text by the binding.
+        // Non-text values such as IsActive or CreatedUtc are converted to text by the binding.
         text.Inlines.Add(new Run { [!Run.TextProperty] = new Binding(path) });
         return text;
     }

@@ -30,17 +30,17 @@ public partial class AdminPage : UserControl
         Place(grid, nameBox, 0, 1);
 
         AddLabel(grid, "Group:", 1);
-        // Shows GroupChoice items but writes only their Value into GroupName. When nothing
+        // Shows GroupChoice items but writes only their Id into GroupId. When nothing
         // matches, the "Ungrouped" placeholder is shown.
         var groupBox = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             PlaceholderText = "Ungrouped",
-            SelectedValueBinding = new Binding("Value"),
+            SelectedValueBinding = new Binding("Id"),
             ItemTemplate = new FuncDataTemplate<GroupChoice>((_, _) => BuildGroupChoiceTemplate())
         };
-        groupBox.Bind(ItemsControl.ItemsSourceProperty, FromPage("GroupChoices"));
-        groupBox.Bind(SelectingItemsControl.SelectedValueProperty, TwoWay("GroupName"));
+        groupBox.Bind(ItemsControl.ItemsSourceProperty, FromPage("ConnectionGroups"));
+        groupBox.Bind(SelectingItemsControl.SelectedValueProperty, TwoWay("GroupId"));
         Place(grid, groupBox, 1, 1);
 
         AddLabel(grid, "Host:", 2);
@@ -49,12 +49,12 @@ public partial class AdminPage : UserControl
         Place(grid, hostBox, 2, 1);
 
         var useSharedBox = new CheckBox { Content = "Use shared credentials" };
-        useSharedBox.Bind(Visual.IsVisibleProperty, FromPage("HasSharedCredentials"));
-        useSharedBox.Bind(ToggleButton.IsCheckedProperty, TwoWay("UseSharedCredential"));
+        useSharedBox.Bind(Visual.IsVisibleProperty, FromPage("SupportsSharedCredentials"));
+        useSharedBox.Bind(ToggleButton.IsCheckedProperty, TwoWay("UseSharedCredentials"));
         Place(grid, useSharedBox, 3, 1);
 
         var sharedPanel = new StackPanel { Spacing = 8 };
-        sharedPanel.Bind(Visual.IsVisibleProperty, new Binding("UseSharedCredential"));
+        sharedPanel.Bind(Visual.IsVisibleProperty, new Binding("UseSharedCredentials"));
         // As with groups, the summary's Id is stored in SharedCredentialId, not the summary
         // itself.
         var sharedBox = new ComboBox
@@ -64,7 +64,7 @@ public partial class AdminPage : UserControl
             SelectedValueBinding = new Binding("Id"),
             ItemTemplate = new FuncDataTemplate<SharedCredentialSummary>((_, _) => BuildSharedCredentialTemplate())
         };
-        sharedBox.Bind(ItemsControl.ItemsSourceProperty, FromPage("SharedCredentialList.Items"));
+        sharedBox.Bind(ItemsControl.ItemsSourceProperty, FromPage("Credentials.Items"));
         sharedBox.Bind(SelectingItemsControl.SelectedValueProperty, TwoWay("SharedCredentialId"));
         sharedPanel.Children.Add(sharedBox);
         var sharedHint = new TextBlock
@@ -80,16 +80,16 @@ public partial class AdminPage : UserControl
         // Label and box are separate grid children, so each needs its own visibility binding.
         // Hiding only one would leave the other standing alone.
         var domainLabel = AddLabel(grid, "Domain:", 5);
-        domainLabel.Bind(Visual.IsVisibleProperty, new Binding("ShowOwnCredentials"));
+        domainLabel.Bind(Visual.IsVisibleProperty, new Binding("UsesOwnCredentials"));
         var domainBox = new TextBox();
-        domainBox.Bind(Visual.IsVisibleProperty, new Binding("ShowOwnCredentials"));
+        domainBox.Bind(Visual.IsVisibleProperty, new Binding("UsesOwnCredentials"));
         domainBox.Bind(TextBox.TextProperty, TwoWay("Domain"));
         Place(grid, domainBox, 5, 1);
 
         var usernameLabel = AddLabel(grid, "Username:", 6);
-        usernameLabel.Bind(Visual.IsVisibleProperty, new Binding("ShowOwnCredentials"));
+        usernameLabel.Bind(Visual.IsVisibleProperty, new Binding("UsesOwnCredentials"));
         var usernameBox = new TextBox();
-        usernameBox.Bind(Visual.IsVisibleProperty, new Binding("ShowOwnCredentials"));
+        usernameBox.Bind(Visual.IsVisibleProperty, new Binding("UsesOwnCredentials"));
         usernameBox.Bind(TextBox.TextProperty, TwoWay("Username"));
         Place(grid, usernameBox, 6, 1);
 
@@ -98,9 +98,9 @@ public partial class AdminPage : UserControl
         // of centred on the field and hint together.
         passwordLabel.VerticalAlignment = VerticalAlignment.Top;
         passwordLabel.Margin = new Thickness(0, 9, 0, 0);
-        passwordLabel.Bind(Visual.IsVisibleProperty, new Binding("ShowOwnCredentials"));
+        passwordLabel.Bind(Visual.IsVisibleProperty, new Binding("UsesOwnCredentials"));
         var passwordPanel = new StackPanel { Spacing = 4 };
-        passwordPanel.Bind(Visual.IsVisibleProperty, new Binding("ShowOwnCredentials"));
+        passwordPanel.Bind(Visual.IsVisibleProperty, new Binding("UsesOwnCredentials"));
         var passwordField = new ConnectionPasswordField();
         passwordField.Bind(ConnectionPasswordField.TextProperty, TwoWay("Password"));
         passwordPanel.Children.Add(passwordField);
@@ -114,7 +114,7 @@ public partial class AdminPage : UserControl
         Place(grid, passwordPanel, 7, 1);
 
         var rememberBox = new CheckBox { Content = "Remember password" };
-        rememberBox.Bind(Visual.IsVisibleProperty, new Binding("ShowOwnCredentials"));
+        rememberBox.Bind(Visual.IsVisibleProperty, new Binding("UsesOwnCredentials"));
         rememberBox.Bind(ToggleButton.IsCheckedProperty, TwoWay("RememberPassword"));
         Place(grid, rememberBox, 8, 1);
 

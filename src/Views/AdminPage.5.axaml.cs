@@ -26,7 +26,7 @@ namespace Cynovik.RemoteManager.Views
             public static object Build_7(System.IServiceProvider serviceProvider)
             {
                 var nameText = new TextBlock();
-                nameText.Bind(TextBlock.TextProperty, new Binding("ConfigurationName"));
+                nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
                 return nameText;
             }
 
@@ -50,15 +50,15 @@ namespace Cynovik.RemoteManager.Views
                     FontWeight = FontWeight.SemiBold,
                     TextWrapping = TextWrapping.Wrap
                 };
-                nameText.Bind(TextBlock.TextProperty, new Binding("ConfigurationName"));
+                nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
                 panel.Children.Add(nameText);
 
                 var usageText = new TextBlock
                 {
                     FontSize = 12
                 };
-                // For a UsageCount of 3 this shows "Used by 3 connections".
-                usageText.Bind(TextBlock.TextProperty, new Binding("UsageCount") { StringFormat = "Used by {0} connections" });
+                // For a ConnectionCount of 3 this shows "Used by 3 connections".
+                usageText.Bind(TextBlock.TextProperty, new Binding("ConnectionCount") { StringFormat = "Used by {0} connections" });
                 usageText.Classes.Add("muted");
                 panel.Children.Add(usageText);
 
@@ -97,7 +97,7 @@ namespace Cynovik.RemoteManager.Views
                 };
                 Grid.SetColumn(nameBox, 1);
                 // The binding is two-way, so edits write straight back to the DataContext.
-                nameBox.Bind(TextBox.TextProperty, new Binding("ConnectionName") { Mode = BindingMode.TwoWay });
+                nameBox.Bind(TextBox.TextProperty, new Binding("Name") { Mode = BindingMode.TwoWay });
                 grid.Children.Add(nameBox);
 
                 var domainLabel = new TextBlock
@@ -182,7 +182,7 @@ namespace Cynovik.RemoteManager.Views
                 };
                 Grid.SetRow(usersList, 4);
                 Grid.SetColumn(usersList, 1);
-                usersList.Bind(ItemsControl.ItemsSourceProperty, new Binding("DependencyUsers"));
+                usersList.Bind(ItemsControl.ItemsSourceProperty, new Binding("UsedBy"));
                 grid.Children.Add(usersList);
 
                 return grid;

@@ -1,5 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Interactivity;
+using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 using System.Linq;
 using System.Threading;
@@ -22,6 +25,7 @@ using RemoteManagerAdminViewModel = Cynovik.RemoteManager.ViewModels.AdminViewMo
 using RemoteManagerConnectionCloneDialog = Cynovik.RemoteManager.Views.ConnectionCloneDialog;
 using RemoteManagerConnectionCloneDialogResult = Cynovik.RemoteManager.Views.ConnectionCloneDialogResult;
 using RemoteManagerAdminUserItem = Cynovik.RemoteManager.ViewModels.AdminUserItem;
+using UserConnectionAssignmentGroup = Cynovik.RemoteManager.ViewModels.UserConnectionAssignmentGroup;
 using RemoteManagerConnectionUserAssignments = Cynovik.RemoteManager.Services.ConnectionUserAssignments;
 using RemoteManagerConnectionUserAssignmentsDialog = Cynovik.RemoteManager.Views.ConnectionUserAssignmentsDialog;
 
@@ -52,12 +56,49 @@ public partial class AdminPage : UserControl
     public AdminPage(RemoteManagerAdminViewModel vm, Cynovik.RemoteManager.Services.IUiDialogs dialogs)
     {
         InitializeComponent();
+        FillBuiltParts();
         _vm = vm;
         _dialogs = dialogs;
         DataContext = _vm;
     }
 
     public RemoteManagerAdminViewModel ViewModel => _vm;
+
+    /// <summary>
+    /// The user summary, the connection editor and the shared-credential list and editor are
+    /// built in code (AdminPage.2, .4 and .5); they go into the hosts and lists the markup names.
+    /// The XamlClosure_3 builders do not use their service provider.
+    /// </summary>
+    private void FillBuiltParts()
+    {
+        UserSummaryHost.Child = BuildUserSummary();
+        ConnectionEditorHost.Child = BuildConnectionEditor();
+        CredentialEditorHost.Child = (Control)XamlClosure_3.Build_9(null!);
+        GroupList.ItemTemplate = new FuncDataTemplate<ProtectedCatalogueGroup>((_, _) => (Control)XamlClosure_3.Build_7(null!));
+        CredentialList.ItemTemplate = new FuncDataTemplate<ProtectedSharedCredentialSummary>((_, _) => (Control)XamlClosure_3.Build_8(null!));
+        // A group's box assigns or removes all its connections; a partly assigned group shows the
+        // third state, and a click on it removes them all.
+        UserGroupAssignments.ItemTemplate = new FuncDataTemplate<UserConnectionAssignmentGroup>((_, _) =>
+        {
+            var count = (TextBlock)XamlClosure_3.Build_6(null!);
+            count.VerticalAlignment = VerticalAlignment.Center;
+            count.Classes.Add("muted");
+            return new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 8,
+                Children =
+                {
+                    new CheckBox
+                    {
+                        [!CheckBox.IsCheckedProperty] = new Binding("IsAssigned") { Mode = BindingMode.TwoWay },
+                        [!CheckBox.ContentProperty] = new Binding("Name")
+                    },
+                    count
+                }
+            };
+        });
+    }
 
     public void ShowLicenses()
     {
