@@ -647,6 +647,9 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
 
         OnPropertyChanged(nameof(Users));
         OnPropertyChanged(nameof(Connections));
+        // An equal summary keeps the selection without a change event, so bound lists, whose items
+        // were just replaced, re-read it here, as after a filter change.
+        OnPropertyChanged(nameof(SelectedConnection));
     }
 
     private async Task LoadGroupsAsync(CancellationToken ct)

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
@@ -51,6 +52,12 @@ public class AdminViewTests
         var group = editor.GetVisualDescendants().OfType<ComboBox>().First();
         Assert.Equal(service.Group.Id, ((GroupChoice)group.SelectedItem!).Id);
         Assert.Contains(connections.GetVisualDescendants().OfType<Button>(), b => b.IsVisible && b.Content as string == "Import RDM export…");
+        // Refresh (OnRefresh) replaces the list's rows; the open connection stays selected in it.
+        var refresh = page.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Refresh");
+        refresh.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(service.Connection, page.FindControl<ListBox>("ConnectionList")!.SelectedItem);
+        Assert.NotNull(page.ViewModel.ConnectionDraft);
 
         Shown(page, "GroupsTab", tabs);
         Assert.Contains("Servers", Texts(page.FindControl<ListBox>("GroupList")!));
