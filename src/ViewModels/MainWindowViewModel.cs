@@ -539,7 +539,12 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         _previousSelection = existing;
         _pendingNewConnection = null;
 
-        Editable = ConnectionEdit.From(existing);
+        var edit = ConnectionEdit.From(existing);
+        // The stored password fills the editor, so a save without retyping it keeps it and
+        // clearing it removes it.
+        if (!_auth.IsEnabled && _secretStore.Get(CredKeyFor(existing)) is { } stored)
+            edit.Password = stored.Password;
+        Editable = edit;
         IsEditing = true;
         UpdateCommandStates();
     }

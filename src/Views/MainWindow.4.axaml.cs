@@ -18,27 +18,27 @@ public partial class MainWindow : Window
         grid.RowSpacing = 10.0;
 
         AddLabel(grid, "Name:", 0);
-        AddTextBox(grid, 0, "Editor_Name");
+        AddTextBox(grid, 0, "Name");
 
         AddLabel(grid, "Host:", 1);
-        TextBox hostBox = AddTextBox(grid, 1, "Editor_Host");
+        TextBox hostBox = AddTextBox(grid, 1, "Host");
         hostBox.PlaceholderText = "server[:port]";
 
         AddLabel(grid, "Domain:", 2);
-        AddTextBox(grid, 2, "Editor_Domain");
+        AddTextBox(grid, 2, "Domain");
 
         AddLabel(grid, "Username:", 3);
-        AddTextBox(grid, 3, "Editor_Username");
+        AddTextBox(grid, 3, "Username");
 
         AddLabel(grid, "Password:", 4);
         ConnectionPasswordField passwordField = new ConnectionPasswordField();
         grid.Children.Add(passwordField);
         Grid.SetRow(passwordField, 4);
         Grid.SetColumn(passwordField, 1);
-        passwordField.Bind(ConnectionPasswordField.TextProperty, new Binding("Editor_Password") { Mode = BindingMode.TwoWay });
+        passwordField.Bind(ConnectionPasswordField.TextProperty, new Binding("Password") { Mode = BindingMode.TwoWay });
 
         AddLabel(grid, "Notes:", 5);
-        TextBox notesBox = AddTextBox(grid, 5, "Editor_Notes");
+        TextBox notesBox = AddTextBox(grid, 5, "Notes");
         notesBox.AcceptsReturn = true;
         notesBox.Height = 120.0;
 
@@ -51,15 +51,16 @@ public partial class MainWindow : Window
         grid.Children.Add(groupBox);
         Grid.SetRow(groupBox, 6);
         Grid.SetColumn(groupBox, 1);
-        // Resolved through the element named "Root", so the window must contain an element with
-        // that name or the list stays empty.
-        groupBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.GroupOptions") { ElementName = "Root" });
+        // Resolved through the enclosing window, whose DataContext holds the group choices; a
+        // built template has no name scope in which to look up "Root".
+        groupBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.ConnectionGroups")
+            { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } });
         groupBox.PlaceholderText = "Ungrouped";
         // The selection round-trips as the chosen item's Id, not the item itself. When
-        // Editor_GroupId matches no item, nothing is selected and "Ungrouped" shows.
-        groupBox.Bind(ComboBox.SelectedValueProperty, new Binding("Editor_GroupId") { Mode = BindingMode.TwoWay });
+        // GroupId matches no item, nothing is selected and "Ungrouped" shows.
+        groupBox.Bind(ComboBox.SelectedValueProperty, new Binding("GroupId") { Mode = BindingMode.TwoWay });
         groupBox.SelectedValueBinding = new Binding("Id");
-        // The template ignores its item argument; DisplayText binds through the item's
+        // The template ignores its item argument; Name binds through the item's
         // DataContext.
         groupBox.ItemTemplate = new FuncDataTemplate<GroupChoice>((choice, _) => BuildGroupChoiceItem());
 
@@ -69,7 +70,7 @@ public partial class MainWindow : Window
     private static Control BuildGroupChoiceItem()
     {
         TextBlock textBlock = new TextBlock();
-        textBlock.Bind(TextBlock.TextProperty, new Binding("DisplayText"));
+        textBlock.Bind(TextBlock.TextProperty, new Binding("Name"));
         return textBlock;
     }
 

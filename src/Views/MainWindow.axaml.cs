@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -29,6 +30,7 @@ public partial class MainWindow : Window
     public MainWindow(IServiceProvider sp, MainWindowViewModel vm)
     {
         InitializeComponent();
+        ConnectionEditor.ContentTemplate = new FuncDataTemplate<ConnectionEdit>((_, _) => BuildConnectionEditor());
         _sp = sp;
         DataContext = vm;
         var updates = sp.GetRequiredService<UpdatesViewModel>();
