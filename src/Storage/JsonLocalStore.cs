@@ -142,15 +142,8 @@ public sealed class LocalStorageProvider : IStorageProvider
         if (existing is null)
             root.Connections.Add(connection);
         else
-        {
-            // Only these five fields are copied. Any other field on the stored connection keeps
-            // its old value.
-            existing.DisplayName = connection.DisplayName;
-            existing.Host = connection.Host;
-            existing.Port = connection.Port;
-            existing.CredentialRef = connection.CredentialRef;
-            existing.GroupId = connection.GroupId;
-        }
+            // The stored row is replaced whole, so every edited field is kept.
+            root.Connections[root.Connections.IndexOf(existing)] = connection;
         await _json.SaveRootAsync(root);
         return connection;
     }
