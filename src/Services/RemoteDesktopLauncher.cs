@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Cynovik.RemoteManager.Models;
@@ -141,8 +142,7 @@ public sealed class RemoteDesktopLauncher : IRemoteDesktopLauncher
         var host = FormatTarget(c);
         if (string.IsNullOrWhiteSpace(host))
             throw new InvalidOperationException("Host is required.");
-        var user = string.IsNullOrWhiteSpace(c.Domain) ? c.Username : $"{c.Domain}\\{c.Username}";
-        var args = $"/v:{Quote(host)} /u:{Quote(user)} /p:{Quote(c.Password)} /cert:tofu +clipboard";
+        var args = $"/v:{Quote(host)} /u:{Quote(FormatUser(c))} /p:{Quote(c.Password)} /cert:tofu +clipboard";
         await Run("xfreerdp", args, ct);
     }
 
@@ -210,7 +210,11 @@ public sealed class RemoteDesktopLauncher : IRemoteDesktopLauncher
     private static string Quote(string? s)
     {
         if (string.IsNullOrEmpty(s)) return "\"\"";
-        return s.IndexOfAny(new[] { ' ', '"' }) < 0 ? s : "\"" + s.Replace("\"", "\\\"") + "\"";
+        if (s.IndexOfAny(new[] { ' ', '"' }) < 0) return s;
+        // Backslashes are literal except before a quote, so a run of them is doubled before an
+        // inner quote (which is escaped) and before the closing quote.
+        return "\"" + Regex.Replace(s, @"(\\*)(""|\z)",
+            m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Value == "\"" ? "\\\"" : "")) + "\"";
     }
 
     private static string FormatTarget(Connection connection)
