@@ -29,12 +29,12 @@ public sealed class UnsavedChangesDialog : Window
 
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
         // Array order sets the left-to-right button order, and each label is the enum member's
-        // name.
+        // name; Stay shares its value with Cancel, so its label is written out.
         foreach (var choice in new[] { UnsavedChangesChoice.Stay, UnsavedChangesChoice.Discard, UnsavedChangesChoice.Save })
         {
             // Escape presses the Stay button, so the keyboard dismissal keeps the user on the
             // page.
-            var button = new Button { Content = choice.ToString(), IsCancel = choice == UnsavedChangesChoice.Stay };
+            var button = new Button { Content = choice == UnsavedChangesChoice.Stay ? "Stay" : choice.ToString(), IsCancel = choice == UnsavedChangesChoice.Stay };
             if (choice == UnsavedChangesChoice.Save) button.Classes.Add("primary");
             // Each button closes with its own choice because foreach gives every iteration a fresh
             // variable.
