@@ -22,8 +22,11 @@ public sealed class ConfigService : IConfigService
 
     public ConfigService()
     {
+        // Create: on a fresh profile the config folder does not exist yet, and without it the path
+        // comes back empty and the files would land in the working directory.
         var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cynovik", "RemoteManager");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+            "Cynovik", "RemoteManager");
         Directory.CreateDirectory(dir);
         _file = Path.Combine(dir, "settings.json");
         Settings = File.Exists(_file)
