@@ -2,7 +2,7 @@ using OtpNet;
 
 namespace Cynovik.RemoteManager.Services;
 
-internal static class TotpHelper
+public static class TotpHelper
 {
     private const string DefaultIssuer = "Cynovik Remote Manager";
 
