@@ -70,7 +70,7 @@ public static class ConnectionImport
             settings.ImportConnection(file);
             return true;
         }
-        catch (Exception ex) when (ex is JsonException or IOException or FormatException or System.Security.Cryptography.CryptographicException or ArgumentException)
+        catch (Exception ex) when (ex is JsonException or IOException or InvalidDataException or FormatException or System.Security.Cryptography.CryptographicException or ArgumentException)
         {
             // All parse and validation failures share one message. Other exception types propagate
             // to the caller.

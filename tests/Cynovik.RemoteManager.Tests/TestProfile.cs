@@ -29,7 +29,9 @@ public static class TestProfile
     {
         Home = Directory.CreateTempSubdirectory("rm-test-").FullName;
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        // Made first: GetFolderPath answers "" for a folder that is not there, and the data would
+        // land in the working folder, shared by every test.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, ".config")).FullName);
         return Home;
     }
 
