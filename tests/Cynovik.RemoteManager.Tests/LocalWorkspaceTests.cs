@@ -34,6 +34,10 @@ public class LocalWorkspaceTests
         return Program.CreateServices(new ConfigService(), publish: false);
     }
 
+    /// <summary>
+    /// Run on the UI thread (AvaloniaFact), as in the program, so the view model's own load has
+    /// finished, not just set IsLoaded, when this returns.
+    /// </summary>
     private static async Task<MainWindowViewModel> MainAsync(IServiceProvider sp, IUiDialogs dialogs)
     {
         var vm = ActivatorUtilities.CreateInstance<MainWindowViewModel>(sp, dialogs);
@@ -69,7 +73,7 @@ public class LocalWorkspaceTests
         root.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == label && b.IsEffectivelyVisible)
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-    [Fact]
+    [AvaloniaFact]
     public async Task SearchAndGroupFilterNarrowTheList()
     {
         var sp = Start();
@@ -93,7 +97,7 @@ public class LocalWorkspaceTests
         Assert.True(vm.ShowHint);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ConnectionCreatedEditedAndDeletedInTheEditorSurvivesARestart()
     {
         var dialogs = new FakeDialogs();
@@ -128,7 +132,7 @@ public class LocalWorkspaceTests
         Assert.Empty(dialogs.Alerts);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ForgetPasswordRemovesItFromTheSecretFile()
     {
         var vm = await MainAsync(Start(), new FakeDialogs());
@@ -142,7 +146,7 @@ public class LocalWorkspaceTests
         Assert.DoesNotContain("s3cret", Stored("secrets.json"));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ConnectStartsXfreerdpWithTheStoredCredentialsAndAFailureShowsTheAlert()
     {
         var sp = Start();
@@ -163,7 +167,7 @@ public class LocalWorkspaceTests
         Assert.Equal("Launch Failed: Unable to start the remote desktop client. xfreerdp exited with code 3.", dialogs.Alerts[0]);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task CustomLauncherCommandFromSettingsRunsThroughShWithItsPlaceholders()
     {
         var sp = Start();
@@ -180,7 +184,7 @@ public class LocalWorkspaceTests
         Assert.Equal(["server:3389", "user", "", ""], Lines(log));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task GroupsAreAddedRenamedAndDeletedAndTheirConnectionsBecomeUngrouped()
     {
         var storage = Start().GetRequiredService<IStorageProvider>();

@@ -9,7 +9,7 @@ namespace Cynovik.RemoteManager.Tests;
 
 public class StartTests
 {
-    [Fact]
+    [AvaloniaFact]
     public async Task LocalWorkspaceLoadsAnEmptyCatalogueWithOnlyTheUnsavedPlaceholder()
     {
         TestProfile.Fresh();
