@@ -24,7 +24,7 @@ public static class Program
 
     /// <summary>
     /// Arguments: --port N (0 picks a free one), --https, --connection-file PATH, --seed FILE,
-    /// --access-seconds N. Each area of the API maps its own routes from its own file.
+    /// --access-seconds N, --release X.Y.Z, --certificate-file PATH. Each area of the API maps its own routes from its own file.
     /// </summary>
     public static WebApplication Build(string[] args)
     {
@@ -53,6 +53,7 @@ public static class Program
         app.MapAuth(state);
         app.MapCatalogue(state);
         app.MapLicences(state);
+        app.MapUpdates(state);
         return app;
     }
 
@@ -78,12 +79,14 @@ public static class Program
             Certificate = Convert.ToBase64String(certificate.RawData),
         }));
         output.WriteLine($"Connection file: {path}");
+        // A PEM copy for whoever trusts it by file, as the update check's HTTPS does.
+        if (options.CertificateFile is { } pem) File.WriteAllText(pem, certificate.ExportCertificatePem());
         return path;
     }
 
     /// <summary>
     /// A self-signed RSA 2048 server certificate for 127.0.0.1 and localhost, made at each start,
-    /// as the client's connection-file trust requires.
+    /// as the client's connection-file trust requires, and for updates.example, the manifest's host.
     /// </summary>
     private static X509Certificate2 CreateCertificate()
     {
@@ -92,6 +95,7 @@ public static class Program
         var names = new SubjectAlternativeNameBuilder();
         names.AddIpAddress(IPAddress.Loopback);
         names.AddDnsName("localhost");
+        names.AddDnsName("updates.example");
         request.CertificateExtensions.Add(names.Build());
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
         using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
@@ -99,7 +103,8 @@ public static class Program
     }
 }
 
-public sealed record Options(int Port, bool Https, string? ConnectionFile, string? Seed, int? AccessSeconds)
+public sealed record Options(int Port, bool Https, string? ConnectionFile, string? Seed, int? AccessSeconds,
+    string? Release, string? CertificateFile)
 {
     public static Options Parse(string[] args)
     {
@@ -109,6 +114,8 @@ public sealed record Options(int Port, bool Https, string? ConnectionFile, strin
             args.Contains("--https"),
             Value("--connection-file"),
             Value("--seed"),
-            Value("--access-seconds") is { } seconds ? int.Parse(seconds) : null);
+            Value("--access-seconds") is { } seconds ? int.Parse(seconds) : null,
+            Value("--release"),
+            Value("--certificate-file"));
     }
 }
