@@ -1,6 +1,8 @@
 using System.Net;
 using System.Text;
+using Microsoft.Extensions.DependencyInjection;
 using Cynovik.RemoteManager.Core;
+using Cynovik.RemoteManager.Models;
 using Cynovik.RemoteManager.Services;
 using Cynovik.RemoteManager.ViewModels;
 
@@ -125,5 +127,23 @@ public class UpdateTests
         var unlicensed = await service.CheckAsync(new UpdateContext(true, true, "1.0.0", "o", Info), true, default);
         Assert.Equal("Update notifications require a valid server licence.", unlicensed.Message);
         Assert.Equal(0, handler.Requests);
+    }
+
+    [Fact]
+    public async Task AnAdministratorsCheckAsksTheServerAndEndsAtItsLicence()
+    {
+        TestProfile.Fresh();
+        await using var server = await StandIn.StartAsync();
+        var secret = TotpHelper.GenerateSecret();
+        server.AddUser("admin@example.test", "Admin-password-1", UserRole.Admin, secret);
+        var services = Program.CreateServices(StandIn.ServerConfig(server.Url), publish: false);
+        var auth = services.GetRequiredService<IAuthService>();
+        Assert.True((await auth.BeginSignInAsync("admin@example.test", "Admin-password-1", default)).Success);
+        Assert.True((await auth.CompleteSignInAsync(StandIn.Code(secret), null, default)).Success);
+        var vm = services.GetRequiredService<UpdatesViewModel>();
+
+        await vm.CheckAsync(manual: true);
+
+        Assert.Equal("Update notifications require a valid server licence.", vm.Message);
     }
 }
