@@ -53,6 +53,8 @@ public static class Program
         app.MapAuth(state);
         app.MapCatalogue(state);
         app.MapLicences(state);
+        app.MapImport(state);
+        app.MapAudit(state);
         return app;
     }
 
