@@ -54,6 +54,8 @@ public static class Program
         app.MapCatalogue(state);
         app.MapLicences(state);
         app.MapUpdates(state);
+        app.MapImport(state);
+        app.MapAudit(state);
         return app;
     }
 
