@@ -53,6 +53,7 @@ public static class Program
         app.MapAuth(state);
         app.MapCatalogue(state);
         app.MapLicences(state);
+        app.MapAdmin(state);
         return app;
     }
 
