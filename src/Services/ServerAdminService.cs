@@ -239,15 +239,15 @@ public sealed class ServerAdminService : IAdminService
     }
 
     /// <summary>
-    /// Makes no server call and always reports failure with a zero count and no per-user failures.
+    /// The server makes the copies and answers with the count made and the users it skipped; a
+    /// missing response is a failure with no per-user failures.
     /// </summary>
-    public Task<ConnectionCloneResult> CloneConnectionForUsersAsync(
+    public async Task<ConnectionCloneResult> CloneConnectionForUsersAsync(
         Guid connectionId, IEnumerable<Guid> userIds, ConnectionCloneOptions options, CancellationToken ct)
-        => Task.FromResult(new ConnectionCloneResult(
-            false,
-            0,
-            Array.Empty<CloneFailure>(),
-            "Clone connection is not implemented for Server mode yet."));
+        => await _session.PostJsonAsync<ApiCloneConnectionRequest, ConnectionCloneResult>(
+               $"/admin/connections/{connectionId}/clone",
+               new ApiCloneConnectionRequest(userIds.Distinct().ToList(), options), ct)
+           ?? new ConnectionCloneResult(false, 0, Array.Empty<CloneFailure>(), "No response from server.");
 
     /// <summary>
     /// Three outcomes: no body, server success, or server failure with its own error text or a
@@ -301,3 +301,6 @@ public sealed class ServerAdminService : IAdminService
             d.Users.Select(ToUserSummary).ToList(),
             d.Connections.Select(ToConnectionSummary).ToList());
 }
+
+/// <summary>The body of a clone request: the users who each get a copy, and how it is made.</summary>
+public sealed record ApiCloneConnectionRequest(IReadOnlyList<Guid> UserIds, ConnectionCloneOptions Options);
