@@ -41,6 +41,9 @@ public partial class AdminPage : UserControl
         };
         groupBox.Bind(ItemsControl.ItemsSourceProperty, FromPage("ConnectionGroups"));
         groupBox.Bind(SelectingItemsControl.SelectedValueProperty, TwoWay("GroupId"));
+        // A null value selects nothing and leaves the previous draft's group shown, so an
+        // ungrouped draft picks the "Ungrouped" choice itself.
+        groupBox.DataContextChanged += (_, _) => { if (groupBox.DataContext is ConnectionEdit { GroupId: null }) groupBox.SelectedIndex = 0; };
         Place(grid, groupBox, 1, 1);
 
         AddLabel(grid, "Host:", 2);

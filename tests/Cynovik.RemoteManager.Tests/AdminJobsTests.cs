@@ -1,9 +1,13 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Cynovik.RemoteManager.ApiServer;
 using Cynovik.RemoteManager.Models;
 using Cynovik.RemoteManager.Services;
 using Cynovik.RemoteManager.ViewModels;
+using Cynovik.RemoteManager.Views;
 
 namespace Cynovik.RemoteManager.Tests;
 
@@ -198,6 +202,30 @@ public class AdminJobsTests
         Assert.DoesNotContain(stored, s.State.Connections);
         Assert.Equal(["Connection.Save", "Connection.Save", "Connection.Save", "Connection.Delete"],
             Actions(s.State).Where(a => a is "Connection.Save" or "Connection.Delete"));
+    }
+
+    [AvaloniaFact]
+    public async Task TheConnectionEditorShowsEachConnectionsGroupUngroupedToo()
+    {
+        await using var s = await SignInAsync();
+        var grouped = s.Server.AddConnection("Grouped", new Group { Name = "Lab" });
+        var loose = s.Server.AddConnection("Loose");
+        var page = s.Services.GetRequiredService<AdminPage>();
+        var window = new Window { Content = page };
+        window.Show();
+        await page.InitializeAsync(grouped.Id);
+        var vm = page.ViewModel;
+        await WaitFor(() => vm.ConnectionDraft is { Name: "Grouped" });
+        Dispatcher.UIThread.RunJobs();
+        var box = page.FindControl<Border>("ConnectionEditorHost")!.GetVisualDescendants().OfType<ComboBox>().First();
+        Assert.Equal("Lab", ((GroupChoice)box.SelectedItem!).Name);
+
+        vm.SelectedConnection = vm.Connections.Single(c => c.Id == loose.Id);
+        await WaitFor(() => vm.ConnectionDraft is { Name: "Loose" });
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Ungrouped", ((GroupChoice)box.SelectedItem!).Name);
+        Assert.False(vm.HasConnectionChanges);
+        window.Close();
     }
 
     [AvaloniaFact]
