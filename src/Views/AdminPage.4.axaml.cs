@@ -42,7 +42,7 @@ public partial class AdminPage : UserControl
         groupBox.Bind(ItemsControl.ItemsSourceProperty, FromPage("ConnectionGroups"));
         groupBox.Bind(SelectingItemsControl.SelectedValueProperty, TwoWay("GroupId"));
         // A null value selects nothing and leaves the previous draft's group shown, so an
-        // ungrouped draft picks the "Ungrouped" choice itself.
+        // ungrouped draft picks the "Ungrouped" choice itself (and the credential box below clears).
         groupBox.DataContextChanged += (_, _) => { if (groupBox.DataContext is ConnectionEdit { GroupId: null }) groupBox.SelectedIndex = 0; };
         Place(grid, groupBox, 1, 1);
 
@@ -69,6 +69,7 @@ public partial class AdminPage : UserControl
         };
         sharedBox.Bind(ItemsControl.ItemsSourceProperty, FromPage("Credentials.Items"));
         sharedBox.Bind(SelectingItemsControl.SelectedValueProperty, TwoWay("SharedCredentialId"));
+        sharedBox.DataContextChanged += (_, _) => { if (sharedBox.DataContext is ConnectionEdit { SharedCredentialId: null }) sharedBox.SelectedIndex = -1; };
         sharedPanel.Children.Add(sharedBox);
         var sharedHint = new TextBlock
         {

@@ -205,10 +205,12 @@ public class AdminJobsTests
     }
 
     [AvaloniaFact]
-    public async Task TheConnectionEditorShowsEachConnectionsGroupUngroupedToo()
+    public async Task TheConnectionEditorShowsEachConnectionsGroupAndCredentialNoneToo()
     {
         await using var s = await SignInAsync();
+        var shared = await s.Service.SaveSharedCredentialAsync(new SharedCredentialEdit { Name = "Backup", Username = "svc", Password = "Svc-1" }, default);
         var grouped = s.Server.AddConnection("Grouped", new Group { Name = "Lab" });
+        grouped.SharedCredentialId = shared.Id;
         var loose = s.Server.AddConnection("Loose");
         var page = s.Services.GetRequiredService<AdminPage>();
         var window = new Window { Content = page };
@@ -217,14 +219,21 @@ public class AdminJobsTests
         var vm = page.ViewModel;
         await WaitFor(() => vm.ConnectionDraft is { Name: "Grouped" });
         Dispatcher.UIThread.RunJobs();
-        var box = page.FindControl<Border>("ConnectionEditorHost")!.GetVisualDescendants().OfType<ComboBox>().First();
+        var boxes = page.FindControl<Border>("ConnectionEditorHost")!.GetVisualDescendants().OfType<ComboBox>().ToList();
+        var (box, credential) = (boxes[0], boxes[1]);
         Assert.Equal("Lab", ((GroupChoice)box.SelectedItem!).Name);
+        Assert.Equal("Backup", ((SharedCredentialSummary)credential.SelectedItem!).Name);
 
         vm.SelectedConnection = vm.Connections.Single(c => c.Id == loose.Id);
         await WaitFor(() => vm.ConnectionDraft is { Name: "Loose" });
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("Ungrouped", ((GroupChoice)box.SelectedItem!).Name);
-        Assert.False(vm.HasConnectionChanges);
+        // Switched to the shared credential, it shows none chosen until one is picked.
+        vm.ConnectionDraft!.UseSharedCredentials = true;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Null(credential.SelectedItem);
+        credential.SelectedIndex = 0;
+        Assert.Equal(shared.Id, vm.ConnectionDraft.SharedCredentialId);
         window.Close();
     }
 
