@@ -329,7 +329,10 @@ public partial class AdminPage : UserControl
         // to the view model only after that reload.
         var result = await _vm.ResetOtpAsync(CurrentUser.Id, CancellationToken.None);
         if (!result.Success) { await _dialogs.AlertAsync("Recover access", result.Error ?? "Failed to recover access."); return; }
-        await _vm.LoadAsync();
+        // Recovering one's own account signs this session out as well, so the reload is refused;
+        // the recovery password must still be shown, or nobody would ever see it.
+        try { await _vm.LoadAsync(); }
+        catch (Cynovik.RemoteManager.Services.ServerResponseException ex) when (ex.StatusCode == 401) { }
         _vm.SetTotpResult(result);
         await _dialogs.AlertAsync("Account recovery", "Share the recovery password securely with the user. It expires in 30 minutes. They must choose a new password and enrol their own authenticator.");
     }

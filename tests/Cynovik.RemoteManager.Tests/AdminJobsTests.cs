@@ -100,6 +100,26 @@ public class AdminJobsTests
     }
 
     [AvaloniaFact]
+    public async Task AnAdministratorRecoveringTheirOwnAccessIsSignedOutButStillShownTheRecoveryPassword()
+    {
+        await using var s = await SignInAsync();
+        var dialogs = new RecordingDialogs();
+        var page = new AdminPage(s.Services.GetRequiredService<AdminViewModel>(), dialogs);
+        var window = new Window { Content = page };
+        window.Show();
+        await page.InitializeAsync();
+        Assert.Equal(s.Admin.Id, page.ViewModel.SelectedUser!.Id);
+
+        page.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Recover access (reset OTP)")
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await WaitFor(() => dialogs.Shown.Any(m => m.StartsWith("Account recovery")));
+        Assert.NotNull(page.ViewModel.TemporaryPasswordDisplay);
+        Assert.NotNull(page.ViewModel.TotpQrBitmap);
+        Assert.All(s.State.Sessions, session => Assert.NotNull(session.RevokedUtc));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task DeactivatingAndActivatingAUserShowsInTheList()
     {
         await using var s = await SignInAsync();
