@@ -21,7 +21,7 @@ public static class Admin
         app.MapPost("/admin/users/{id:guid}/active/{active:bool}", (Guid id, bool active, HttpRequest http) => Run(state, http, admin => SetActive(state, admin, id, active)));
         app.MapPost("/admin/users/{id:guid}/license/{assign:bool}", (Guid id, bool assign, HttpRequest http) => Run(state, http, admin => AssignSeat(state, admin, id, assign)));
         app.MapGet("/admin/users/{id:guid}/assignments", (Guid id, HttpRequest http) => Run(state, http, _ => new ApiUserAssignments(
-            ConnectionOptions(state), state.Assignments.Where(a => a.UserId == id).Select(a => a.ConnectionId).ToList())));
+            ConnectionOptions(state), state.AssignedConnectionIds(id))));
         app.MapPost("/admin/users/{id:guid}/assignments", (Guid id, ApiSaveUserAssignmentsRequest? body, HttpRequest http) => Run(state, http, admin =>
             Replace(state, admin, body?.ConnectionIds, state.Users.Any(u => u.Id == id) ? null : "User not found.",
                 c => state.Connections.Any(x => x.Id == c) ? null : "Connection not found.",
@@ -82,7 +82,7 @@ public static class Admin
         + state.LicenseSeats.Count(s => FindUser(state, s.UserId)?.Role == UserRole.Standard);
 
     private static ApiUserSummary Summary(State state, User u) => new(
-        u.Id, u.Email, u.DisplayName ?? "", u.Role == UserRole.Admin ? ApiUserRole.Admin : ApiUserRole.Standard, u.IsActive,
+        u.Id, u.Email, u.DisplayName ?? "", State.ApiRole(u.Role), u.IsActive,
         u.Role == UserRole.Standard && state.LicenseSeats.Any(s => s.UserId == u.Id),
         state.Assignments.Count(a => a.UserId == u.Id), u.CreatedUtc, u.LastLoginUtc);
 

@@ -82,12 +82,17 @@ public sealed class State
 
     public void Assign(Guid userId, Guid connectionId)
     {
-        if (!Assignments.Any(a => a.UserId == userId && a.ConnectionId == connectionId))
+        if (!IsAssigned(userId, connectionId))
             Assignments.Add(new ConnectionAssignment { UserId = userId, ConnectionId = connectionId });
     }
 
     public bool IsAssigned(Guid userId, Guid connectionId)
         => Assignments.Any(a => a.UserId == userId && a.ConnectionId == connectionId);
+
+    public List<Guid> AssignedConnectionIds(Guid userId)
+        => Assignments.Where(a => a.UserId == userId).Select(a => a.ConnectionId).ToList();
+
+    public static ApiUserRole ApiRole(UserRole role) => role == UserRole.Admin ? ApiUserRole.Admin : ApiUserRole.Standard;
 
     /// <summary>Active administrators hold a seat by their role; others need a seat row.</summary>
     public bool HasSeat(User user)
@@ -133,8 +138,7 @@ public sealed class State
 
     public ApiSessionUser SessionUser(User user) => new(
         user.Id, user.Email, user.DisplayName ?? "",
-        user.Role == UserRole.Admin ? ApiUserRole.Admin : ApiUserRole.Standard, user.IsActive,
-        Assignments.Where(a => a.UserId == user.Id).Select(a => a.ConnectionId).ToList(), true);
+        ApiRole(user.Role), user.IsActive, AssignedConnectionIds(user.Id), true);
 
     public ApiSession? FindLiveSession(Func<ApiSession, bool> match)
     {
