@@ -162,13 +162,10 @@ public partial class AdminPage : UserControl
     private static Binding TwoWay(string path) => new(path) { Mode = BindingMode.TwoWay };
 
     /// <summary>
-    /// Resolves the path against the DataContext of the nearest enclosing UserControl, not the
-    /// editor's own DataContext. This lets lists held by the page's model feed controls whose
-    /// selection is written back to the edited connection. If the editor is ever hosted inside
-    /// another UserControl, that nearer control is the one found.
+    /// Resolves the path against this page's DataContext, not the editor's own DataContext. This
+    /// lets lists held by the page's model feed controls whose selection is written back to the
+    /// edited connection. The page is named as the source rather than searched for, so the lists
+    /// stay while the Connections tab is switched away and its content leaves the visual tree.
     /// </summary>
-    private static Binding FromPage(string path) => new($"DataContext.{path}")
-    {
-        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
-    };
+    private Binding FromPage(string path) => new($"DataContext.{path}") { Source = this };
 }

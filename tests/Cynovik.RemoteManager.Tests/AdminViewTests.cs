@@ -77,6 +77,17 @@ public class AdminViewTests
 
         Shown(page, "AuditTab", tabs);
         Assert.Equal(1, service.AuditQueries);
+
+        // Back on Connections after the other tabs and a group reload, the untouched draft still
+        // holds its group and shared credential, counts as unedited, and saves them unchanged.
+        Shown(page, "ConnectionsTab", tabs);
+        await page.ViewModel.RefreshGroupsAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(page.ViewModel.HasConnectionChanges);
+        page.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Save connection")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((service.Group.Id, service.Credential.Id), (service.Saved!.GroupId, service.Saved.SharedCredentialId));
         window.Close();
     }
 
@@ -119,6 +130,7 @@ public class AdminViewTests
         public readonly ConnectionSummary Connection = new(Guid.NewGuid(), "db01", "Servers");
         public readonly SharedCredentialSummary Credential = new(Guid.NewGuid(), "Backup account", "CORP", 1);
         public int AuditQueries;
+        public ConnectionEdit? Saved;
 
         public bool IsEnabled => true;
         public bool SupportsAudit => true;
@@ -136,7 +148,8 @@ public class AdminViewTests
         public Task<ConnectionEdit?> LoadConnectionAsync(Guid connectionId, CancellationToken ct)
             => Task.FromResult<ConnectionEdit?>(new ConnectionEdit
             {
-                Id = connectionId, GroupId = Group.Id, Name = "db01", Host = "db01.example.test", UseSharedCredentials = false
+                Id = connectionId, GroupId = Group.Id, Name = "db01", Host = "db01.example.test",
+                UseSharedCredentials = true, SharedCredentialId = Credential.Id
             });
 
         public Task<IReadOnlyList<SharedCredentialSummary>> GetSharedCredentialsAsync(CancellationToken ct)
@@ -154,7 +167,13 @@ public class AdminViewTests
             return Task.FromResult(new ApiAuditPage([], 0, 1, query.PageSize, DateTime.UtcNow));
         }
 
-        // The view only reads; every change is out of this test's reach.
+        public Task<ConnectionSaveResult> SaveConnectionAsync(ConnectionEdit edit, CancellationToken ct)
+        {
+            Saved = edit;
+            return Task.FromResult(new ConnectionSaveResult(true, null, Connection));
+        }
+
+        // The view only reads otherwise; every other change is out of this test's reach.
         public Task<ApiAuditExport> ExportAuditAsync(ApiAuditQuery query, CancellationToken ct) => throw new NotSupportedException();
         public Task<SharedCredentialSaveResult> SaveSharedCredentialAsync(SharedCredentialEdit edit, CancellationToken ct) => throw new NotSupportedException();
         public Task<OperationResult> DeleteSharedCredentialAsync(Guid id, byte[]? rowVersion, CancellationToken ct) => throw new NotSupportedException();
@@ -164,7 +183,6 @@ public class AdminViewTests
         public Task<OperationResult> SetUserActiveAsync(Guid userId, bool isActive, CancellationToken ct) => throw new NotSupportedException();
         public Task<OperationResult> AssignLicenseAsync(Guid userId, bool assign, CancellationToken ct) => throw new NotSupportedException();
         public Task<OperationResult> SaveUserAssignmentsAsync(Guid userId, IEnumerable<Guid> connectionIds, CancellationToken ct) => throw new NotSupportedException();
-        public Task<ConnectionSaveResult> SaveConnectionAsync(ConnectionEdit edit, CancellationToken ct) => throw new NotSupportedException();
         public Task<OperationResult> DeleteConnectionAsync(Guid connectionId, CancellationToken ct) => throw new NotSupportedException();
         public Task<ConnectionUserAssignments> GetConnectionUserAssignmentsAsync(Guid connectionId, CancellationToken ct) => throw new NotSupportedException();
         public Task<OperationResult> SaveConnectionUserAssignmentsAsync(Guid connectionId, IEnumerable<Guid> userIds, CancellationToken ct) => throw new NotSupportedException();
