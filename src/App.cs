@@ -96,11 +96,15 @@ public class App : Application
         {
             var config = _sp.GetRequiredService<IConfigService>();
             var settings = new SettingsViewModel(config, null);
-            using var stream = File.OpenRead(path);
-            if (await ConnectionImport.ReviewAsync(
+            bool imported;
+            // As with an import from Settings, the stream is closed before the file is deleted.
+            using (var stream = File.OpenRead(path))
+                imported = await ConnectionImport.ReviewAsync(
                     stream,
                     settings,
-                    new UiDialogs(owner))
+                    new UiDialogs(owner));
+            if (imported) await ConnectionImport.DeleteImportedAsync(() => Task.Run(() => File.Delete(path)), new UiDialogs(owner));
+            if (imported
                 && await WorkspaceTransition.ConnectAsync(owner, settings))
             {
                 // On success ShowWorkspace is skipped, and only the placeholder is closed.

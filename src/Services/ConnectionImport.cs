@@ -38,13 +38,7 @@ public static class ConnectionImport
             if (!imported) return false;
             // Only after the user has explicitly imported and validated the
             // connection should the transient bootstrap file leave the disk.
-            try { await picked[0].DeleteAsync(); }
-            catch (Exception)
-            {
-                // The import already succeeded, so a failed delete only warns and still returns
-                // true.
-                await dialogs.AlertAsync("Connection imported", "The connection was imported, but the original file could not be deleted. You can remove it manually.");
-            }
+            await DeleteImportedAsync(picked[0].DeleteAsync, dialogs);
             return true;
         }
         catch (Exception)
@@ -54,6 +48,19 @@ public static class ConnectionImport
             return false;
         }
     }
+    /// <summary>
+    /// Deletes an imported connection file. The import already succeeded, so a failed delete only
+    /// warns.
+    /// </summary>
+    public static async Task DeleteImportedAsync(Func<Task> delete, IUiDialogs dialogs)
+    {
+        try { await delete(); }
+        catch (Exception)
+        {
+            await dialogs.AlertAsync("Connection imported", "The connection was imported, but the original file could not be deleted. You can remove it manually.");
+        }
+    }
+
     /// <summary>
     /// Returns true only when the file parses, the user confirms and ImportConnection returns.
     /// Cancel returns false with no message.

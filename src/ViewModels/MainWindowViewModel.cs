@@ -301,10 +301,12 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         CancelEditCommand = new RelayCommand(() => CancelEdit(), () => IsEditing);
         ForgetPasswordCommand = new RelayCommand(async () => await ForgetPasswordAsync(), () => HasStoredPassword && CanEditLocally);
         AboutCommand = ReactiveCommand.CreateFromTask(ShowAboutDialogAsync);
+        // Quit closes the main window, so it asks about unsaved changes as closing the window does;
+        // closing the main window ends the program.
         QuitCommand = ReactiveCommand.Create(() =>
         {
             if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-                desktop.Shutdown();
+                desktop.MainWindow?.Close();
         });
 
         // Not awaited. Add stays disabled until LoadAsync sets IsLoaded.

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -250,6 +251,19 @@ public class LocalWorkspaceTests
         Click(Assert.IsType<UnsavedChangesDialog>(Assert.Single(window.OwnedWindows)), "Stay");
         Dispatcher.UIThread.RunJobs();
         Assert.True(vm.IsEditing);
+
+        // Quit asks the same; Stay keeps the window open with the edit. The headless app's lifetime
+        // cannot be set once it runs, so its field is written for this step only.
+        var lifetimeField = typeof(Application).GetField("_applicationLifetime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        using (var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown, MainWindow = window })
+        {
+            lifetimeField.SetValue(Application.Current, lifetime);
+            vm.QuitCommand.Execute(null);
+            Click(Assert.IsType<UnsavedChangesDialog>(Assert.Single(window.OwnedWindows)), "Stay");
+            lifetimeField.SetValue(Application.Current, null);
+        }
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(vm.IsEditing && window.IsVisible);
 
         Click(window, "Groups");
         Click(Assert.Single(window.OwnedWindows), "Discard");
