@@ -1,3 +1,4 @@
+// The API server's stand-in (see Program.cs): the administration area's routes.
 using Cynovik.RemoteManager.Core;
 using Cynovik.RemoteManager.Models;
 using Cynovik.RemoteManager.Services;

@@ -1,3 +1,4 @@
+// The API server's stand-in (see Program.cs): the audit log's search and CSV export.
 using Cynovik.RemoteManager.Core;
 using Cynovik.RemoteManager.Models;
 using Cynovik.RemoteManager.Services;

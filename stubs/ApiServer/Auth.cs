@@ -1,3 +1,4 @@
+// The API server's stand-in (see Program.cs): the first administrator, sign-in and tokens.
 using System.Security.Cryptography;
 using Cynovik.RemoteManager.Core;
 using Cynovik.RemoteManager.Models;

@@ -1,3 +1,4 @@
+// The API server's stand-in (see Program.cs): the connections and groups a signed-in user sees.
 using Cynovik.RemoteManager.Core;
 using Cynovik.RemoteManager.Models;
 using Cynovik.RemoteManager.Services;

@@ -1,3 +1,4 @@
+// The API server's stand-in (see Program.cs): the RDM CSV import's preview and commit.
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;

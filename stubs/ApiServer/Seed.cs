@@ -1,3 +1,4 @@
+// The API server's stand-in (see Program.cs): its starting data, read from the --seed file.
 using System.Text.Json;
 using Cynovik.RemoteManager.Models;
 using Cynovik.RemoteManager.Services;
