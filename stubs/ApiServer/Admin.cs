@@ -130,8 +130,9 @@ public static class Admin
     }
 
     /// <summary>
-    /// Recovery: a temporary password for 30 minutes that must be changed, a new authenticator
-    /// secret (shown once to the administrator as text and QR), and every open session ended.
+    /// Recovery, as SqlAdminService.ResetUserOtpAsync: a temporary password for 30 minutes that
+    /// must be changed, the authenticator secret cleared so the user sets up their own at the next
+    /// sign-in, and every open session ended. Only the recovery password is returned.
     /// </summary>
     private static ApiUserProvisionResult ResetOtp(State state, User admin, Guid id)
     {
@@ -140,12 +141,12 @@ public static class Admin
         (user.PasswordHash, user.PasswordSalt) = PasswordUtility.HashPassword(temporary);
         user.MustChangePassword = true;
         user.TemporaryPasswordExpiresUtc = DateTime.UtcNow.AddMinutes(30);
-        user.TotpSecret = TotpHelper.GenerateSecret();
+        user.TotpSecret = null;
         state.TotpSteps.Remove(user.Id);
         foreach (var session in state.Sessions.Where(s => s.UserId == id && s.RevokedUtc is null))
             (session.RevokedUtc, session.RevokedReason) = (DateTime.UtcNow, "Account recovery initiated.");
         state.Record("User.ResetOtp", admin.Id, admin.Email, user.Id, "User");
-        return new ApiUserProvisionResult(true, null, user.TotpSecret, TotpHelper.BuildUri(user.Email, null, user.TotpSecret), temporary);
+        return new ApiUserProvisionResult(true, TemporaryPassword: temporary);
     }
 
     private static ApiOperationResult SetActive(State state, User admin, Guid id, bool active)

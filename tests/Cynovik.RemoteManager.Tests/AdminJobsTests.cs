@@ -71,29 +71,26 @@ public class AdminJobsTests
     }
 
     [AvaloniaFact]
-    public async Task RecoveringAccessGivesANewSecretQrAndTemporaryPasswordThatSignTheUserInAgain()
+    public async Task RecoveringAccessGivesARecoveryPasswordAndTheUserSetsUpANewAuthenticatorAtTheNextSignIn()
     {
         await using var s = await SignInAsync();
         var other = s.Server.AddUser("second@example.test", "Second-password-1", UserRole.Admin);
-        var oldSecret = other.TotpSecret;
         var vm = await s.ViewModelAsync();
 
         var result = await vm.ResetOtpAsync(other.Id, default);
         Assert.True(result.Success, result.Error);
         vm.SetTotpResult(result);
-        Assert.NotNull(vm.TotpQrBitmap);
         Assert.Equal(result.TemporaryPassword, vm.TemporaryPasswordDisplay);
-        Assert.NotEqual(oldSecret, vm.TotpSecretDisplay);
-        Assert.Contains($"secret={vm.TotpSecretDisplay}", vm.TotpUriDisplay);
         Assert.Contains("User.ResetOtp", Actions(s.State));
 
-        // The user signs in with what the administrator handed over and must choose a password.
+        // The user signs in with the recovery password, must choose a password and is asked to set
+        // up an authenticator again.
         var login = Program.CreateServices(StandIn.ServerConfig(s.Server.Url), publish: false).GetRequiredService<LoginViewModel>();
         login.Email = "second@example.test";
         login.Password = result.TemporaryPassword!;
         await login.LoginCommand.ExecuteAsync();
-        Assert.True(login.RequiresPasswordReset, login.Status);
-        login.OtpCode = StandIn.Code(result.Secret!);
+        Assert.True(login.IsTotpEnrollmentMode && login.HasTotpSetupSecret && login.RequiresPasswordReset, login.Status);
+        login.OtpCode = StandIn.Code(login.TotpSetupSecret);
         login.NewPassword = login.ConfirmPassword = "Second-password-2";
         await login.VerifyTotpCommand.ExecuteAsync();
         Assert.True(login.IsAuthenticated, login.Status);
@@ -114,7 +111,6 @@ public class AdminJobsTests
             .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         await WaitFor(() => dialogs.Shown.Any(m => m.StartsWith("Account recovery")));
         Assert.NotNull(page.ViewModel.TemporaryPasswordDisplay);
-        Assert.NotNull(page.ViewModel.TotpQrBitmap);
         Assert.All(s.State.Sessions, session => Assert.NotNull(session.RevokedUtc));
         window.Close();
     }
