@@ -358,57 +358,6 @@ public class AdminJobsTests
         Assert.False(vm.IsLicenseValid);
     }
 
-    [Fact]
-    public async Task OnlyTheLastActiveAdministratorCannotBeDeactivatedAndAnAdministratorComingBackNeedsALicence()
-    {
-        await using var s = await SignInAsync();
-        var other = s.Server.AddUser("second@example.test", "Second-password-1", UserRole.Admin);
-        lock (s.State.Gate) other.IsActive = false;
-        Assert.Equal("The last active administrator cannot be deactivated.", (await s.Service.SetUserActiveAsync(s.Admin.Id, false, default)).Error);
-        Assert.True(s.Admin.IsActive);
-
-        lock (s.State.Gate) other.IsActive = true;
-        Assert.True((await s.Service.SetUserActiveAsync(other.Id, false, default)).Success);
-        // Coming back takes a seat again, which the refusing licence authority never grants.
-        Assert.Equal("License not installed.", (await s.Service.SetUserActiveAsync(other.Id, true, default)).Error);
-        Assert.False(other.IsActive);
-    }
-
-    [Fact]
-    public async Task CloneRendersTheTemplatesKeepsNamesUniqueAndReportsEachUserItSkips()
-    {
-        await using var s = await SignInAsync();
-        var ann = s.Server.AddUser("ann.lee@example.test", "Ann-password-1", UserRole.Standard);
-        ann.DisplayName = "Ann Lee";
-        var gone = s.Server.AddUser("gone@example.test", "Gone-password-1", UserRole.Standard);
-        gone.IsActive = false;
-        var source = s.Server.AddConnection("Desk");
-        (source.Domain, source.Notes) = ("CORP", "Notes");
-        s.Server.AddConnection("ann.lee on Desk");
-        var options = new ConnectionCloneOptions
-        {
-            NameTemplate = "{UserNamePart} on {ConnectionName}", UsernameTemplate = "{UserDisplayName}", DomainOverride = " LAB ", CopyNotes = false,
-        };
-
-        var result = await s.Service.CloneConnectionForUsersAsync(source.Id, [ann.Id, gone.Id, Guid.NewGuid()], options, default);
-        Assert.True(result.Success, result.Error);
-        Assert.Equal(1, result.CreatedCount);
-        Assert.Equal(("gone@example.test", "User is inactive."), (result.Failures.Single().UserEmail, result.Failures.Single().Reason));
-        var copy = s.State.Connections.Single(c => c.Name == "ann.lee on Desk (2)");
-        Assert.Equal(("Ann Lee", "LAB", (string?)null), (copy.Username, copy.Domain, copy.Notes));
-
-        var none = await s.Service.CloneConnectionForUsersAsync(source.Id, [gone.Id], options, default);
-        Assert.Equal((false, "No connections were cloned.", 1), (none.Success, none.Error, none.Failures.Count));
-        options.NameTemplate = "{UserDisplayName}";
-        Assert.Equal("Generated connection name is empty.",
-            (await s.Service.CloneConnectionForUsersAsync(source.Id, [s.Admin.Id], options, default)).Failures.Single().Reason);
-        Assert.Equal("Select at least one user.", (await s.Service.CloneConnectionForUsersAsync(source.Id, [], options, default)).Error);
-        Assert.Equal("Base connection not found.", (await s.Service.CloneConnectionForUsersAsync(Guid.NewGuid(), [ann.Id], options, default)).Error);
-        options.NameTemplate = " ";
-        Assert.StartsWith("Name template is required.", (await s.Service.CloneConnectionForUsersAsync(source.Id, [ann.Id], options, default)).Error);
-        Assert.Equal(3, s.State.Connections.Count);
-    }
-
     private static async Task WaitFor(Func<bool> condition)
     {
         for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(20);

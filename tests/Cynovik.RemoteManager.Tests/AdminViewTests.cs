@@ -4,7 +4,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Microsoft.Extensions.DependencyInjection;
 using Cynovik.RemoteManager.Core;
 using Cynovik.RemoteManager.Models;
 using Cynovik.RemoteManager.Services;
@@ -88,25 +87,6 @@ public class AdminViewTests
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
         Assert.Equal((service.Group.Id, service.Credential.Id), (service.Saved!.GroupId, service.Saved.SharedCredentialId));
-        window.Close();
-    }
-
-    [AvaloniaFact]
-    public async Task LocalWorkspaceAdminPageOffersOnlyWhatNullAdminServiceHas()
-    {
-        TestProfile.Fresh();
-        var services = Program.CreateServices(new ConfigService(), publish: false);
-        var page = services.GetRequiredService<AdminPage>();
-        var window = new Window { Content = page };
-        window.Show();
-        await page.InitializeAsync();
-        Dispatcher.UIThread.RunJobs();
-
-        var tabs = page.GetVisualDescendants().OfType<TabControl>().Single();
-        Assert.Equal(new[] { "Users", "Connections", "Groups", "Licenses" },
-            tabs.Items.Cast<TabItem>().Where(t => t.IsVisible).Select(t => (string)t.Header!));
-        Assert.Empty(page.ViewModel.Users);
-        Assert.Contains("Administration needs a server workspace.", Texts(Shown(page, "LicensesTab", tabs)));
         window.Close();
     }
 

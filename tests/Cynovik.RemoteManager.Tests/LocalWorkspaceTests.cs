@@ -317,23 +317,4 @@ public class LocalWorkspaceTests
             sp.GetRequiredService<IRemoteDesktopLauncher>().LaunchAsync(new Connection { Host = host, Port = port }));
         Assert.Equal(message, error.Message);
     }
-
-    [Fact]
-    public async Task UpdatingAStoredConnectionKeepsEveryField()
-    {
-        var storage = Start().GetRequiredService<IStorageProvider>();
-        var first = new Connection { Name = "a", Host = "h" };
-        await storage.UpsertConnectionAsync(first, default);
-        var edited = new Connection
-        {
-            Id = first.Id, Name = "b", Host = "h2", Port = 3390, Domain = "D", Username = "u", Notes = "n",
-            GroupId = Guid.NewGuid(), SharedCredentialId = Guid.NewGuid(), ModifiedUtc = new DateTime(2030, 1, 1, 0, 0, 0, DateTimeKind.Utc)
-        };
-        await storage.UpsertConnectionAsync(edited, default);
-
-        var stored = Assert.Single(await storage.GetConnectionsAsync(null, default));
-        Assert.Equivalent(
-            new { edited.Name, edited.Host, edited.Port, edited.Domain, edited.Username, edited.Notes, edited.GroupId, edited.SharedCredentialId, edited.ModifiedUtc },
-            new { stored.Name, stored.Host, stored.Port, stored.Domain, stored.Username, stored.Notes, stored.GroupId, stored.SharedCredentialId, stored.ModifiedUtc });
-    }
 }

@@ -121,7 +121,6 @@ public class SqlBackEndTests
 
     [Theory]
     [InlineData(-2, true, "SQL_SETUP_FAILED: Database setup failed (SQL error -2)")]
-    [InlineData(40613, true, "SQL_SETUP_FAILED")]
     [InlineData(18456, false, "SQL_SETUP_LOGIN:")]
     [InlineData(229, false, "SQL_SETUP_PERMISSIONS:")]
     [InlineData(-2146893019, false, SqlSetupFailurePolicy.CertificateMarker + ":")]

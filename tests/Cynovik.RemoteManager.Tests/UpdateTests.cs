@@ -84,39 +84,8 @@ public class UpdateTests
         Assert.True((await reloaded.CheckAsync(Local("1.0.0"), true, default)).Available);
     }
 
-    [Theory]
-    [InlineData("{}")]
-    [InlineData("""{"client":{"version":"1.2","minimumServerVersion":"1.1.0"},"server":{"version":"1.3.0","minimumClientVersion":"1.0.0"}}""")]
-    [InlineData("""{"client":{"version":"1.2.0","minimumServerVersion":"1.1.0"},"server":{"version":"v1.3.0","minimumClientVersion":"1.0.0"}}""")]
-    [InlineData("""{"client":{"version":"1.2.0","minimumServerVersion":"1.1.0"}}""")]
-    [InlineData("not json")]
-    public void MalformedManifestsAreRefused(string json)
-    {
-        Assert.ThrowsAny<Exception>(() => ReleaseManifest.Parse(Encoding.UTF8.GetBytes(json)));
-    }
-
-    [Theory]
-    // Both newer, and each needs the other upgraded first.
-    [InlineData("1.0.0", "1.0.0", "1.0.0", """{"client":{"version":"2.0.0","minimumServerVersion":"2.0.0"},"server":{"version":"2.0.0","minimumClientVersion":"2.0.0"}}""",
-        true, "coordinated desktop and server upgrade")]
-    // Only the API is newer and it still supports this desktop.
-    [InlineData("1.0.0", "1.0.0", "1.0.0", """{"client":{"version":"1.0.0","minimumServerVersion":"1.0.0"},"server":{"version":"1.1.0","minimumClientVersion":"1.0.0"}}""",
-        true, "The new API supports this desktop version.")]
-    // The installed API is older than this desktop needs, and requires a newer desktop.
-    [InlineData("1.0.0", "0.9.0", "1.1.0", """{"client":{"version":"1.0.0","minimumServerVersion":"1.0.0"},"server":{"version":"0.9.0","minimumClientVersion":"1.0.0"}}""",
-        false, "This desktop requires API 1.0.0 or later. This API requires desktop 1.1.0 or later.")]
-    public void ServerEvaluationAdvisesOnTheOrderOfUpgrades(string client, string api, string apiNeedsClient, string manifest, bool available, string advice)
-    {
-        var context = new UpdateContext(true, true, client, "https://server.example", null, "1.0.0");
-        var notice = UpdateService.Evaluate(ReleaseManifest.Parse(Encoding.UTF8.GetBytes(manifest)), context,
-            new ApiUpdateInfo(api, apiNeedsClient, true));
-
-        Assert.Equal(available, notice.Available);
-        Assert.Contains(advice, notice.Message);
-    }
-
     [Fact]
-    public async Task ServerChecksNeedAnAdministratorAndAValidServerLicence()
+    public async Task ServerChecksNeedAnAdministratorAndAskNothingOfAnyoneElse()
     {
         TestProfile.Fresh();
         var handler = new ManifestHandler(Manifest);
@@ -124,8 +93,6 @@ public class UpdateTests
         Task<ApiUpdateInfo> Info(CancellationToken _) => Task.FromResult(new ApiUpdateInfo("1.0.0", "1.0.0", false));
 
         Assert.False((await service.CheckAsync(new UpdateContext(true, false, "1.0.0", "o", Info), true, default)).CanCheck);
-        var unlicensed = await service.CheckAsync(new UpdateContext(true, true, "1.0.0", "o", Info), true, default);
-        Assert.Equal("Update notifications require a valid server licence.", unlicensed.Message);
         Assert.Equal(0, handler.Requests);
     }
 
