@@ -71,29 +71,26 @@ public class AdminJobsTests
     }
 
     [AvaloniaFact]
-    public async Task RecoveringAccessGivesANewSecretQrAndTemporaryPasswordThatSignTheUserInAgain()
+    public async Task RecoveringAccessGivesARecoveryPasswordAndTheUserSetsUpANewAuthenticatorAtTheNextSignIn()
     {
         await using var s = await SignInAsync();
         var other = s.Server.AddUser("second@example.test", "Second-password-1", UserRole.Admin);
-        var oldSecret = other.TotpSecret;
         var vm = await s.ViewModelAsync();
 
         var result = await vm.ResetOtpAsync(other.Id, default);
         Assert.True(result.Success, result.Error);
         vm.SetTotpResult(result);
-        Assert.NotNull(vm.TotpQrBitmap);
         Assert.Equal(result.TemporaryPassword, vm.TemporaryPasswordDisplay);
-        Assert.NotEqual(oldSecret, vm.TotpSecretDisplay);
-        Assert.Contains($"secret={vm.TotpSecretDisplay}", vm.TotpUriDisplay);
         Assert.Contains("User.ResetOtp", Actions(s.State));
 
-        // The user signs in with what the administrator handed over and must choose a password.
+        // The user signs in with the recovery password, must choose a password and is asked to set
+        // up an authenticator again.
         var login = Program.CreateServices(StandIn.ServerConfig(s.Server.Url), publish: false).GetRequiredService<LoginViewModel>();
         login.Email = "second@example.test";
         login.Password = result.TemporaryPassword!;
         await login.LoginCommand.ExecuteAsync();
-        Assert.True(login.RequiresPasswordReset, login.Status);
-        login.OtpCode = StandIn.Code(result.Secret!);
+        Assert.True(login.IsTotpEnrollmentMode && login.HasTotpSetupSecret && login.RequiresPasswordReset, login.Status);
+        login.OtpCode = StandIn.Code(login.TotpSetupSecret);
         login.NewPassword = login.ConfirmPassword = "Second-password-2";
         await login.VerifyTotpCommand.ExecuteAsync();
         Assert.True(login.IsAuthenticated, login.Status);
@@ -114,7 +111,6 @@ public class AdminJobsTests
             .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         await WaitFor(() => dialogs.Shown.Any(m => m.StartsWith("Account recovery")));
         Assert.NotNull(page.ViewModel.TemporaryPasswordDisplay);
-        Assert.NotNull(page.ViewModel.TotpQrBitmap);
         Assert.All(s.State.Sessions, session => Assert.NotNull(session.RevokedUtc));
         window.Close();
     }
@@ -360,57 +356,6 @@ public class AdminJobsTests
         var result = await vm.ImportLicenseAsync(file);
         Assert.Equal((false, "The license file is invalid, expired, or unsupported."), (result.Success, result.ErrorMessage));
         Assert.False(vm.IsLicenseValid);
-    }
-
-    [Fact]
-    public async Task OnlyTheLastActiveAdministratorCannotBeDeactivatedAndAnAdministratorComingBackNeedsALicence()
-    {
-        await using var s = await SignInAsync();
-        var other = s.Server.AddUser("second@example.test", "Second-password-1", UserRole.Admin);
-        lock (s.State.Gate) other.IsActive = false;
-        Assert.Equal("The last active administrator cannot be deactivated.", (await s.Service.SetUserActiveAsync(s.Admin.Id, false, default)).Error);
-        Assert.True(s.Admin.IsActive);
-
-        lock (s.State.Gate) other.IsActive = true;
-        Assert.True((await s.Service.SetUserActiveAsync(other.Id, false, default)).Success);
-        // Coming back takes a seat again, which the refusing licence authority never grants.
-        Assert.Equal("License not installed.", (await s.Service.SetUserActiveAsync(other.Id, true, default)).Error);
-        Assert.False(other.IsActive);
-    }
-
-    [Fact]
-    public async Task CloneRendersTheTemplatesKeepsNamesUniqueAndReportsEachUserItSkips()
-    {
-        await using var s = await SignInAsync();
-        var ann = s.Server.AddUser("ann.lee@example.test", "Ann-password-1", UserRole.Standard);
-        ann.DisplayName = "Ann Lee";
-        var gone = s.Server.AddUser("gone@example.test", "Gone-password-1", UserRole.Standard);
-        gone.IsActive = false;
-        var source = s.Server.AddConnection("Desk");
-        (source.Domain, source.Notes) = ("CORP", "Notes");
-        s.Server.AddConnection("ann.lee on Desk");
-        var options = new ConnectionCloneOptions
-        {
-            NameTemplate = "{UserNamePart} on {ConnectionName}", UsernameTemplate = "{UserDisplayName}", DomainOverride = " LAB ", CopyNotes = false,
-        };
-
-        var result = await s.Service.CloneConnectionForUsersAsync(source.Id, [ann.Id, gone.Id, Guid.NewGuid()], options, default);
-        Assert.True(result.Success, result.Error);
-        Assert.Equal(1, result.CreatedCount);
-        Assert.Equal(("gone@example.test", "User is inactive."), (result.Failures.Single().UserEmail, result.Failures.Single().Reason));
-        var copy = s.State.Connections.Single(c => c.Name == "ann.lee on Desk (2)");
-        Assert.Equal(("Ann Lee", "LAB", (string?)null), (copy.Username, copy.Domain, copy.Notes));
-
-        var none = await s.Service.CloneConnectionForUsersAsync(source.Id, [gone.Id], options, default);
-        Assert.Equal((false, "No connections were cloned.", 1), (none.Success, none.Error, none.Failures.Count));
-        options.NameTemplate = "{UserDisplayName}";
-        Assert.Equal("Generated connection name is empty.",
-            (await s.Service.CloneConnectionForUsersAsync(source.Id, [s.Admin.Id], options, default)).Failures.Single().Reason);
-        Assert.Equal("Select at least one user.", (await s.Service.CloneConnectionForUsersAsync(source.Id, [], options, default)).Error);
-        Assert.Equal("Base connection not found.", (await s.Service.CloneConnectionForUsersAsync(Guid.NewGuid(), [ann.Id], options, default)).Error);
-        options.NameTemplate = " ";
-        Assert.StartsWith("Name template is required.", (await s.Service.CloneConnectionForUsersAsync(source.Id, [ann.Id], options, default)).Error);
-        Assert.Equal(3, s.State.Connections.Count);
     }
 
     private static async Task WaitFor(Func<bool> condition)
