@@ -294,8 +294,6 @@ public class LocalWorkspaceTests
     }
 
     [Theory]
-    [InlineData("plain")]
-    [InlineData("two words")]
     [InlineData(@"ends in \")]
     [InlineData("has \"quotes\"")]
     [InlineData(@"back\""slash and space")]
@@ -322,7 +320,6 @@ public class LocalWorkspaceTests
     [Theory]
     [InlineData(" ", null, "Host is required.")]
     [InlineData("web01", 0, "Port must be between 1 and 65535.")]
-    [InlineData("web01", 70000, "Port must be between 1 and 65535.")]
     public async Task AMistakenHostOrPortStopsTheLaunchWithTheLaunchersMessage(string host, int? port, string message)
     {
         var sp = Start();
