@@ -17,8 +17,6 @@ namespace Cynovik.RemoteManager.Tests;
 /// </summary>
 public class AdminJobsTests
 {
-    private const string AdminEmail = "admin@example.test", AdminPassword = "Admin-password-1";
-
     private sealed class Signed(StandIn server, IServiceProvider services, User admin) : IAsyncDisposable
     {
         public StandIn Server { get; } = server;
@@ -39,17 +37,9 @@ public class AdminJobsTests
         public AdminUserItem Row(AdminViewModel vm, User user) => vm.Users.Single(u => u.Id == user.Id);
     }
 
-    /// <summary>A running stand-in with one administrator, signed in as the program does it.</summary>
     private static async Task<Signed> SignInAsync()
     {
-        TestProfile.Fresh();
-        var server = await StandIn.StartAsync();
-        var secret = TotpHelper.GenerateSecret();
-        var admin = server.AddUser(AdminEmail, AdminPassword, UserRole.Admin, secret);
-        var services = Program.CreateServices(StandIn.ServerConfig(server.Url), publish: false);
-        var auth = services.GetRequiredService<IAuthService>();
-        Assert.True((await auth.BeginSignInAsync(AdminEmail, AdminPassword, default)).Success);
-        Assert.True((await auth.CompleteSignInAsync(StandIn.Code(secret), null, default)).Success);
+        var (server, services, admin) = await StandIn.StartSignedInAsync();
         return new Signed(server, services, admin);
     }
 

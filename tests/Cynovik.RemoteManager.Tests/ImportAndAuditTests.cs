@@ -1,6 +1,5 @@
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
-using Cynovik.RemoteManager.Models;
 using Cynovik.RemoteManager.Services;
 using Cynovik.RemoteManager.ViewModels;
 
@@ -158,15 +157,8 @@ public class ImportAndAuditTests
 
         public static async Task<Admin> StartAsync()
         {
-            TestProfile.Fresh();
-            var server = await StandIn.StartAsync();
-            var secret = TotpHelper.GenerateSecret();
-            server.AddUser("admin@example.test", "Admin-password-1", UserRole.Admin, secret);
-            var services = Program.CreateServices(StandIn.ServerConfig(server.Url), publish: false);
-            var auth = services.GetRequiredService<IAuthService>();
-            Assert.True((await auth.BeginSignInAsync("admin@example.test", "Admin-password-1", default)).Success);
-            Assert.True((await auth.CompleteSignInAsync(StandIn.Code(secret), null, default)).Success);
-            return new Admin { Server = server, Service = services.GetRequiredService<IAdminService>(), Auth = auth };
+            var (server, services, _) = await StandIn.StartSignedInAsync();
+            return new Admin { Server = server, Service = services.GetRequiredService<IAdminService>(), Auth = services.GetRequiredService<IAuthService>() };
         }
 
         public ValueTask DisposeAsync() => Server.DisposeAsync();

@@ -20,7 +20,7 @@ namespace Cynovik.RemoteManager.Tests;
 /// <summary>The Server workspace's jobs, each against the API stand-in.</summary>
 public class ServerWorkspaceTests
 {
-    private const string AdminEmail = "admin@example.test", AdminPassword = "Admin-password-1";
+    private const string AdminEmail = StandIn.AdminEmail, AdminPassword = StandIn.AdminPassword;
 
     [AvaloniaFact]
     public async Task LoginWindowCreatesTheFirstAdministratorWhoSetsUpTotpChangesThePasswordAndSignsInAgain()
@@ -90,7 +90,7 @@ public class ServerWorkspaceTests
         server.AddConnection("Lab desktop", lab, admin);
         server.AddConnection("Someone else's", new Group { Name = "Other" });
         var services = Program.CreateServices(StandIn.ServerConfig(server.Url));
-        await SignInAsync(services, secret);
+        await StandIn.SignInAsync(services, secret);
 
         var window = services.GetRequiredService<MainWindow>();
         window.Show();
@@ -239,7 +239,7 @@ public class ServerWorkspaceTests
         var admin = server.AddUser(AdminEmail, AdminPassword, UserRole.Admin, secret);
         server.AddConnection("Lab desktop", null, admin);
         var services = Program.CreateServices(StandIn.ServerConfig(server.Url), publish: false);
-        await SignInAsync(services, secret);
+        await StandIn.SignInAsync(services, secret);
         var session = services.GetRequiredService<ServerApiSession>();
         var (access, refresh) = (session.AccessToken, session.RefreshToken);
 
@@ -253,13 +253,6 @@ public class ServerWorkspaceTests
         // Tokens saved by an earlier run that the server no longer knows.
         session.SetToken(access);
         Assert.False(await services.GetRequiredService<IAuthService>().RequiresBootstrapAsync(default));
-    }
-
-    private static async Task SignInAsync(IServiceProvider services, string secret)
-    {
-        var auth = services.GetRequiredService<IAuthService>();
-        Assert.True((await auth.BeginSignInAsync(AdminEmail, AdminPassword, default)).Success);
-        Assert.True((await auth.CompleteSignInAsync(StandIn.Code(secret), null, default)).Success);
     }
 
     private static async Task WaitFor(Func<bool> condition) => await WaitFor(() => condition() ? true : (bool?)null);

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using OtpNet;
 using Cynovik.RemoteManager.ApiServer;
 using Cynovik.RemoteManager.Models;
@@ -14,6 +15,8 @@ namespace Cynovik.RemoteManager.Tests;
 /// </summary>
 public sealed class StandIn : IAsyncDisposable
 {
+    public const string AdminEmail = "admin@example.test", AdminPassword = "Admin-password-1";
+
     private readonly WebApplication _app;
 
     private StandIn(WebApplication app, string? connectionFile)
@@ -75,6 +78,29 @@ public sealed class StandIn : IAsyncDisposable
     /// <summary>The authenticator's code, <paramref name="steps"/> periods of 30 s from now.</summary>
     public static string Code(string secret, int steps = 0)
         => new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp(DateTime.UtcNow.AddSeconds(30 * steps));
+
+    /// <summary>
+    /// A fresh profile and a running stand-in with one administrator, signed in through the
+    /// program's own services as the program does it.
+    /// </summary>
+    public static async Task<(StandIn Server, IServiceProvider Services, User Admin)> StartSignedInAsync()
+    {
+        TestProfile.Fresh();
+        var server = await StartAsync();
+        var secret = TotpHelper.GenerateSecret();
+        var admin = server.AddUser(AdminEmail, AdminPassword, UserRole.Admin, secret);
+        var services = Program.CreateServices(ServerConfig(server.Url), publish: false);
+        await SignInAsync(services, secret);
+        return (server, services, admin);
+    }
+
+    /// <summary>Signs the administrator in with their password and authenticator code.</summary>
+    public static async Task SignInAsync(IServiceProvider services, string secret)
+    {
+        var auth = services.GetRequiredService<IAuthService>();
+        Assert.True((await auth.BeginSignInAsync(AdminEmail, AdminPassword, default)).Success);
+        Assert.True((await auth.CompleteSignInAsync(Code(secret), null, default)).Success);
+    }
 
     /// <summary>A settings file of a Server workspace at that address, as the program reads it.</summary>
     public static ConfigService ServerConfig(string url, ServerTrust? trust = null)

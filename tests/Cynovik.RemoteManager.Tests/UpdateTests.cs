@@ -2,7 +2,6 @@ using System.Net;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Cynovik.RemoteManager.Core;
-using Cynovik.RemoteManager.Models;
 using Cynovik.RemoteManager.Services;
 using Cynovik.RemoteManager.ViewModels;
 
@@ -99,14 +98,8 @@ public class UpdateTests
     [Fact]
     public async Task AnAdministratorsCheckAsksTheServerAndEndsAtItsLicence()
     {
-        TestProfile.Fresh();
-        await using var server = await StandIn.StartAsync();
-        var secret = TotpHelper.GenerateSecret();
-        server.AddUser("admin@example.test", "Admin-password-1", UserRole.Admin, secret);
-        var services = Program.CreateServices(StandIn.ServerConfig(server.Url), publish: false);
-        var auth = services.GetRequiredService<IAuthService>();
-        Assert.True((await auth.BeginSignInAsync("admin@example.test", "Admin-password-1", default)).Success);
-        Assert.True((await auth.CompleteSignInAsync(StandIn.Code(secret), null, default)).Success);
+        var (server, services, _) = await StandIn.StartSignedInAsync();
+        await using var running = server;
         var vm = services.GetRequiredService<UpdatesViewModel>();
 
         await vm.CheckAsync(manual: true);
