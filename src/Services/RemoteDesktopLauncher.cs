@@ -142,14 +142,21 @@ public sealed class RemoteDesktopLauncher : IRemoteDesktopLauncher
         var host = FormatTarget(c);
         if (string.IsNullOrWhiteSpace(host))
             throw new InvalidOperationException("Host is required.");
-        var args = $"/v:{Quote(host)} /u:{Quote(FormatUser(c))} /p:{Quote(c.Password)} /cert:tofu +clipboard";
-        await Run("xfreerdp", args, ct);
+        // The password goes to xfreerdp's standard input, so it never shows in the process list.
+        var args = $"/v:{Quote(host)} /u:{Quote(FormatUser(c))} /from-stdin:force /cert:tofu +clipboard";
+        await Run("xfreerdp", args, ct, c.Password ?? "");
     }
 
-    private static async Task Run(string file, string args, CancellationToken ct)
+    private static async Task Run(string file, string args, CancellationToken ct, string? input = null)
     {
         var psi = new ProcessStartInfo { FileName = file, Arguments = args, UseShellExecute = false, CreateNoWindow = true };
+        psi.RedirectStandardInput = input is not null;
         using var p = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start " + file + ".");
+        if (input is not null)
+        {
+            await p.StandardInput.WriteLineAsync(input);
+            p.StandardInput.Close();
+        }
         await p.WaitForExitAsync(ct);
         if (p.ExitCode != 0)
         {
@@ -164,9 +171,11 @@ public sealed class RemoteDesktopLauncher : IRemoteDesktopLauncher
 
         if (platform == OSPlatform.Windows)
         {
-            var expanded = ExpandTemplate(template, c);
-            var escaped = expanded.Replace("\"", "\\\"");
-            await Run("cmd.exe", "/C \"" + escaped + "\"", ct);
+            // Each word of the template (quotes group words) becomes one quoted argument after its
+            // placeholders are filled in, and the program is started without a shell.
+            var words = Regex.Matches(template, @"(?:""[^""]*""|[^\s""])+")
+                .Select(m => ExpandTemplate(m.Value.Replace("\"", ""), c)).ToList();
+            await Run(words[0], string.Join(" ", words.Skip(1).Select(Quote)), ct);
         }
         else
         {

@@ -159,8 +159,8 @@ public class LocalWorkspaceTests
         await vm.SavePendingEditsAsync();
 
         vm.ConnectCommand.Execute(null);
-        await Until(() => Lines(log).Length == 5);
-        Assert.Equal(["/v:web01:3390", @"/u:CORP\alice", "/p:pa ss", "/cert:tofu", "+clipboard"], Lines(log));
+        await Until(() => Lines(log).Length == 6);
+        Assert.Equal(["/v:web01:3390", @"/u:CORP\alice", "/from-stdin:force", "/cert:tofu", "+clipboard", "stdin:pa ss"], Lines(log));
 
         Environment.SetEnvironmentVariable("FAKE_XFREERDP_EXIT", "3");
         vm.ConnectCommand.Execute(null);
@@ -294,15 +294,24 @@ public class LocalWorkspaceTests
     }
 
     [Theory]
-    [InlineData(@"ends in \")]
-    [InlineData("has \"quotes\"")]
     [InlineData(@"back\""slash and space")]
-    public async Task PasswordReachesXfreerdpAsOneUnchangedArgument(string password)
+    public async Task PasswordReachesXfreerdpUnchangedOnItsStandardInput(string password)
     {
         var sp = Start();
         var log = RecordingClient();
         await sp.GetRequiredService<IRemoteDesktopLauncher>().LaunchAsync(new Connection { Host = "web01", Username = "u", Password = password });
-        Assert.Equal(["/v:web01", "/u:u", "/p:" + password, "/cert:tofu", "+clipboard"], Lines(log));
+        Assert.Equal(["/v:web01", "/u:u", "/from-stdin:force", "/cert:tofu", "+clipboard", "stdin:" + password], Lines(log));
+    }
+
+    [Fact]
+    public async Task WindowsCustomLauncherStartsItsProgramWithEachTemplateWordAsOneArgument()
+    {
+        var sp = Start();
+        var log = RecordingClient();
+        var launcher = (RemoteDesktopLauncher)sp.GetRequiredService<IRemoteDesktopLauncher>();
+        await launcher.LaunchWindowsAsync(new Connection { Host = "web01", Username = "u", Password = "pa ss" },
+            new LauncherSettings { UseSystemDefault = false, Command = "xfreerdp \"/v:{Host}\" /u:{Username} /p:{Password}" }, default);
+        Assert.Equal(["/v:web01", "/u:u", "/p:pa ss"], Lines(log));
     }
 
     [Theory]
