@@ -81,6 +81,11 @@ public sealed class SqlSettings
     public string CredentialKey { get; set; } = "";
     public string CredentialKeyFile { get; set; } = "";
     public int CredentialKeyVersion { get; set; } = 1;
+    /// <summary>
+    /// The token that creating the first administrator must present; while it is empty no
+    /// administrator can be bootstrapped.
+    /// </summary>
+    public string BootstrapToken { get; set; } = "";
 }
 
 public sealed class ServerSettings

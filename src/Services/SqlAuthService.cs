@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -20,6 +21,7 @@ public sealed class SqlAuthService : IAuthService
     private readonly string _connectionString;
     private readonly ILicenseAuthority _licenseAuthority;
     private readonly ITotpSecretProtector _totpProtector;
+    private readonly string _bootstrapToken;
     private bool _isInitialized;
     private readonly SemaphoreSlim _initGate = new(1, 1);
     private PendingLoginContext? _pendingLogin;
@@ -35,6 +37,7 @@ public sealed class SqlAuthService : IAuthService
         _licenseAuthority = licenseAuthority ?? throw new ArgumentNullException(nameof(licenseAuthority));
         _totpProtector = totpProtector ?? throw new ArgumentNullException(nameof(totpProtector));
         _connectionString = SqlConnectionFactory.Build(appSettings, secrets);
+        _bootstrapToken = appSettings.Storage.Sql.BootstrapToken;
     }
 
     public User? CurrentUser { get; private set; }
@@ -84,6 +87,13 @@ public sealed class SqlAuthService : IAuthService
         if (!PasswordUtility.CanBeginSignIn(user, DateTime.UtcNow))
         {
             return new AuthChallengeResult(false, "Invalid credentials or temporary password expired. Ask an administrator for recovery.", false, false);
+        }
+
+        // An account without a stored hash has no password to match, so it is refused like a wrong
+        // one.
+        if (!hasPasswordHash)
+        {
+            return new AuthChallengeResult(false, "Invalid email or password.", false, false);
         }
 
         if (hasPasswordHash)
@@ -299,6 +309,12 @@ public sealed class SqlAuthService : IAuthService
         if (string.IsNullOrWhiteSpace(normalized))
         {
             return new BootstrapResult(false, "Email is required.", null, null);
+        }
+        if (string.IsNullOrEmpty(_bootstrapToken) || !CryptographicOperations.FixedTimeEquals(
+                SHA256.HashData(Encoding.UTF8.GetBytes(bootstrapToken ?? "")),
+                SHA256.HashData(Encoding.UTF8.GetBytes(_bootstrapToken))))
+        {
+            return new BootstrapResult(false, "The bootstrap token is not valid.", null, null);
         }
 
         await EnsureInitializedAsync(ct);
