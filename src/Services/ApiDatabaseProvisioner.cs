@@ -137,7 +137,7 @@ public static partial class ApiDatabaseProvisioner
                 SET @statement = N'CREATE USER ' + QUOTENAME(@loginName) +
                     N' FOR LOGIN ' + QUOTENAME(@loginName) + N';';
                 EXEC sys.sp_executesql @statement;
-            END;
+            END
             ELSE
             BEGIN
                 -- Repair an existing database user after login recreation or database restore.

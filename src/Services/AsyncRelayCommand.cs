@@ -39,10 +39,10 @@ public sealed class AsyncRelayCommand : ICommand
         _isExecuting = true;
         // Raised so bound controls disable for the duration of the run.
         RaiseCanExecuteChanged();
-        // Any exception goes to _onException, and finally clears the flag even when the delegate
-        // fails.
+        // Any exception goes to _onException, or to the caller when there is none, and finally
+        // clears the flag even when the delegate fails.
         try { await _execute(); }
-        catch (Exception ex) { _onException?.Invoke(ex); }
+        catch (Exception ex) when (_onException is not null) { _onException(ex); }
         finally { _isExecuting = false; RaiseCanExecuteChanged(); }
     }
 

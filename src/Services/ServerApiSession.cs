@@ -240,7 +240,7 @@ public sealed class ServerApiSession
             EnforceConnectionAssignments = user.EnforceConnectionAssignments,
         };
 
-        foreach (Guid id in user.AllowedConnectionIds)
+        foreach (Guid id in user.AllowedConnectionIds ?? Array.Empty<Guid>())
             result.AllowedConnectionIds.Add(id);
         return result;
     }

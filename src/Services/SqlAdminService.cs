@@ -720,8 +720,8 @@ public sealed class SqlAdminService : IAdminService
                 continue;
             }
 
-            // Appends " (2)", " (3)" and so on until no stored connection in the same group has
-            // that name.
+            // Appends " (2)", " (3)" and so on until no stored or earlier clone in the same group
+            // has that name.
             name = await EnsureUniqueConnectionNameAsync(ctx, name.Trim(), baseConnection.GroupId, ct);
 
             var username = RenderTemplate(options.UsernameTemplate, baseConnection, user)?.Trim() ?? string.Empty;
@@ -863,7 +863,9 @@ public sealed class SqlAdminService : IAdminService
     {
         var uniqueName = name;
         var suffix = 1;
-        while (await ctx.Connections.AnyAsync(c => c.GroupId == groupId && c.Name == uniqueName, ct))
+        // Clones added earlier in the same batch are not saved yet, so the tracked rows count too.
+        while (ctx.Connections.Local.Any(c => c.GroupId == groupId && c.Name == uniqueName)
+               || await ctx.Connections.AnyAsync(c => c.GroupId == groupId && c.Name == uniqueName, ct))
         {
             suffix++;
             uniqueName = $"{name} ({suffix})";

@@ -359,7 +359,7 @@ public sealed class SqlStorageProvider : IStorageProvider, IAsyncDisposable
 
             throw new StorageException(message, ex);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not StorageException and not OperationCanceledException)
         {
             throw new StorageException("Unexpected database error.", ex);
         }
@@ -395,7 +395,6 @@ public sealed class SqlStorageProvider : IStorageProvider, IAsyncDisposable
             return;
         }
 
-        ICredentialProtector protector = RequireProtector();
         if (c.CredentialCiphertext is not null && c.CredentialCiphertext.Length > 0
             && c.CredentialNonce is not null && c.CredentialNonce.Length > 0
             && c.CredentialTag is not null && c.CredentialTag.Length > 0)
@@ -405,7 +404,7 @@ public sealed class SqlStorageProvider : IStorageProvider, IAsyncDisposable
                 c.CredentialNonce,
                 c.CredentialTag,
                 c.CredentialKeyVersion ?? 1);
-            PlainCredential? plain = protector.Decrypt(encrypted);
+            PlainCredential? plain = RequireProtector().Decrypt(encrypted);
             // When decryption yields null, the fields stay as loaded and HasStoredCredentials is
             // not changed.
             if (plain is not null)
