@@ -342,8 +342,9 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             foreach (Connection c in root.Connections)
             {
                 // In server mode CanAccessConnection is always true, so this only drops rows when
-                // sign-in is used with local storage.
-                if (_auth.IsEnabled && !CanAccessConnection(c))
+                // sign-in is used with local storage, and never for an admin: their save writes
+                // back the whole list.
+                if (_auth.IsEnabled && !CanEditLocally && !CanAccessConnection(c))
                     continue;
                 // Rows stored without timestamps get "now", and ModifiedUtc then equals
                 // CreatedUtc.
@@ -355,9 +356,9 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             }
 
             Groups.Clear();
-            // Without sign-in every saved group is listed, including empty ones. With sign-in, a
-            // group with no loaded connection disappears.
-            if (!_auth.IsEnabled)
+            // Without sign-in, or for an admin with local storage, every saved group is listed,
+            // including empty ones. Otherwise a group with no loaded connection disappears.
+            if (!_auth.IsEnabled || CanEditLocally)
             {
                 // Admins see every group so they can manage them. Only use saved groups.
                 foreach (Group g in orderedGroups)
