@@ -171,7 +171,12 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             if (_selected != null)
                 _selected.PropertyChanged += OnSelectedChanged;
 
-            Editable = value == null ? null : ConnectionEdit.From(value);
+            ConnectionEdit? edit = value == null ? null : ConnectionEdit.From(value);
+            // A row chosen while editing gets its stored password as BeginEdit gives it, or saving
+            // would delete it.
+            if (IsEditing && edit != null && !_auth.IsEnabled && _secretStore.Get(CredKeyFor(value!)) is { } stored)
+                edit.Password = stored.Password;
+            Editable = edit;
             OnChanged(nameof(Selected));
             OnChanged(nameof(ShowHint));
             RefreshStoredCredentialStatus();

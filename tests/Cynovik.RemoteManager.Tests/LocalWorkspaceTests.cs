@@ -114,9 +114,13 @@ public class LocalWorkspaceTests
         Assert.Contains("s3cret", Stored("secrets.json"));
         Assert.DoesNotContain("s3cret", Stored("connections.json"));
 
-        // The editor opens with the stored password, so saving other edits keeps it.
+        // The editor opens with the stored password, so saving other edits keeps it; so does
+        // choosing the connection in the list while another one is being edited.
         vm.Selected = saved;
         vm.EditCommand.Execute(null);
+        Assert.Equal("s3cret", vm.Editable!.Password);
+        vm.Selected = vm.Connections.Single(c => c.Name == "Example");
+        vm.Selected = saved;
         Assert.Equal("s3cret", vm.Editable!.Password);
         (vm.Editable.Domain, vm.Editable.Notes) = ("LAB", "moved");
         Assert.True(await vm.SavePendingEditsAsync());
