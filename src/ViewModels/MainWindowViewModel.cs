@@ -768,6 +768,8 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         // row would be filtered out before it could be selected.
         if (!_showAllConnections && IsAdmin)
             ShowAllConnections = true;
+        // A search text would filter it out as well.
+        Filter = "";
 
         OnChanged(nameof(FilteredConnections));
 

@@ -96,6 +96,10 @@ public class LocalWorkspaceTests
         vm.Selected = null;
         Assert.Empty(vm.FilteredConnections);
         Assert.True(vm.ShowHint);
+
+        // Add clears the search text, so the new connection is listed and selected for editing.
+        vm.AddCommand.Execute(null);
+        Assert.Equal("New Connection", vm.Editable?.Name);
     }
 
     [AvaloniaFact]
