@@ -470,7 +470,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     /// <summary>Commit the editable buffer back to the underlying Connection.</summary>
     private async Task SaveEditsAsync()
     {
-        if (!CanEditLocally || Selected == null || Editable == null) return;
+        if (!CanEditLocally || !IsEditing || Selected == null || Editable == null) return;
 
         // Read before ApplyTo, which overwrites Selected with the buffer.
         bool previouslyStored = Selected.HasStoredCredentials;

@@ -149,6 +149,9 @@ public class LocalWorkspaceTests
         vm.Editable!.Password = "s3cret";
         await vm.SavePendingEditsAsync();
         Assert.True(vm.HasStoredPassword);
+        // With nothing being edited, saving pending edits leaves the stored password alone.
+        Assert.True(await vm.SavePendingEditsAsync());
+        Assert.Contains("s3cret", Stored("secrets.json"));
 
         vm.ForgetPasswordCommand.Execute(null);
         await Until(() => !vm.HasStoredPassword);
