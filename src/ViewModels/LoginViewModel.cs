@@ -924,11 +924,18 @@ public sealed class LoginViewModel : INotifyPropertyChanged, IDisposable
 
     /// <summary>
     /// Sets the stage from the server's answer. The status is cleared when no bootstrap is needed.
+    /// A challenge under way keeps its stage and status: the answer only shows that the service is
+    /// back.
     /// </summary>
     private async Task RefreshServiceStateAsync(CancellationToken ct)
     {
         var requiresBootstrap = await _auth.RequiresBootstrapAsync(ct);
         MarkServiceAvailable();
+        if (IsTotpEnrollmentMode)
+        {
+            return;
+        }
+
         IsBootstrapMode = requiresBootstrap;
         IsPasswordStage = !requiresBootstrap;
         Status = requiresBootstrap ? "Create the first administrator account." : string.Empty;

@@ -74,9 +74,24 @@ public class ServerWorkspaceTests
         Assert.True(vm.IsServiceUnavailable);
         Assert.Equal(LoginFailurePolicy.Message(LoginFailureKind.Connection), vm.Status);
 
-        await using var server = await StandIn.StartAsync(port: port);
+        var server = await StandIn.StartAsync(port: port);
         await vm.InitializeAsync();
         Assert.True(vm.IsServiceAvailable && vm.IsBootstrapMode);
+
+        // Lost during the authenticator challenge: when the monitor finds the server again, the
+        // challenge stays on screen with Complete enabled.
+        var secret = server.AddUser(AdminEmail, AdminPassword, UserRole.Admin).TotpSecret!;
+        await vm.InitializeAsync();
+        (vm.Email, vm.Password) = (AdminEmail, AdminPassword);
+        await vm.LoginCommand.ExecuteAsync();
+        await server.DisposeAsync();
+        vm.OtpCode = StandIn.Code(secret);
+        await vm.VerifyTotpCommand.ExecuteAsync();
+        Assert.True(vm.IsServiceUnavailable && vm.IsTotpEnrollmentMode);
+        await using var again = await StandIn.StartAsync(port: port);
+        again.AddUser(AdminEmail, AdminPassword, UserRole.Admin);
+        await WaitFor(() => vm.IsServiceAvailable);
+        Assert.True(vm.IsServiceAvailable && vm.IsTotpEnrollmentMode && !vm.IsPasswordStage && vm.VerifyTotpCommand.CanExecute(null));
     }
 
     [AvaloniaFact]
