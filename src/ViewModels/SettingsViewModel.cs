@@ -330,7 +330,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         LastSaveSucceeded = true;
         // Re-baselines so HasUnsavedChanges turns false after a successful save.
         _savedDraft = PreferencesSnapshot();
-        Status = "Preferences saved."; return false;
+        Status = "Preferences saved."; return true;
     }
 
 }
