@@ -330,6 +330,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         LastSaveSucceeded = true;
         // Re-baselines so HasUnsavedChanges turns false after a successful save.
         _savedDraft = PreferencesSnapshot();
+        OnChanged(nameof(HasUnsavedChanges));
         Status = "Preferences saved."; return true;
     }
 
