@@ -171,7 +171,12 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             if (_selected != null)
                 _selected.PropertyChanged += OnSelectedChanged;
 
-            Editable = value == null ? null : ConnectionEdit.From(value);
+            ConnectionEdit? edit = value == null ? null : ConnectionEdit.From(value);
+            // A row chosen while editing gets its stored password as BeginEdit gives it, or saving
+            // would delete it.
+            if (IsEditing && edit != null && !_auth.IsEnabled && _secretStore.Get(CredKeyFor(value!)) is { } stored)
+                edit.Password = stored.Password;
+            Editable = edit;
             OnChanged(nameof(Selected));
             OnChanged(nameof(ShowHint));
             RefreshStoredCredentialStatus();
@@ -342,8 +347,9 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             foreach (Connection c in root.Connections)
             {
                 // In server mode CanAccessConnection is always true, so this only drops rows when
-                // sign-in is used with local storage.
-                if (_auth.IsEnabled && !CanAccessConnection(c))
+                // sign-in is used with local storage, and never for an admin: their save writes
+                // back the whole list.
+                if (_auth.IsEnabled && !CanEditLocally && !CanAccessConnection(c))
                     continue;
                 // Rows stored without timestamps get "now", and ModifiedUtc then equals
                 // CreatedUtc.
@@ -355,9 +361,9 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             }
 
             Groups.Clear();
-            // Without sign-in every saved group is listed, including empty ones. With sign-in, a
-            // group with no loaded connection disappears.
-            if (!_auth.IsEnabled)
+            // Without sign-in, or for an admin with local storage, every saved group is listed,
+            // including empty ones. Otherwise a group with no loaded connection disappears.
+            if (!_auth.IsEnabled || CanEditLocally)
             {
                 // Admins see every group so they can manage them. Only use saved groups.
                 foreach (Group g in orderedGroups)
@@ -464,7 +470,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     /// <summary>Commit the editable buffer back to the underlying Connection.</summary>
     private async Task SaveEditsAsync()
     {
-        if (!CanEditLocally || Selected == null || Editable == null) return;
+        if (!CanEditLocally || !IsEditing || Selected == null || Editable == null) return;
 
         // Read before ApplyTo, which overwrites Selected with the buffer.
         bool previouslyStored = Selected.HasStoredCredentials;
@@ -762,6 +768,8 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         // row would be filtered out before it could be selected.
         if (!_showAllConnections && IsAdmin)
             ShowAllConnections = true;
+        // A search text would filter it out as well.
+        Filter = "";
 
         OnChanged(nameof(FilteredConnections));
 

@@ -330,7 +330,8 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         LastSaveSucceeded = true;
         // Re-baselines so HasUnsavedChanges turns false after a successful save.
         _savedDraft = PreferencesSnapshot();
-        Status = "Preferences saved."; return false;
+        OnChanged(nameof(HasUnsavedChanges));
+        Status = "Preferences saved."; return true;
     }
 
 }

@@ -96,6 +96,10 @@ public class LocalWorkspaceTests
         vm.Selected = null;
         Assert.Empty(vm.FilteredConnections);
         Assert.True(vm.ShowHint);
+
+        // Add clears the search text, so the new connection is listed and selected for editing.
+        vm.AddCommand.Execute(null);
+        Assert.Equal("New Connection", vm.Editable?.Name);
     }
 
     [AvaloniaFact]
@@ -114,9 +118,13 @@ public class LocalWorkspaceTests
         Assert.Contains("s3cret", Stored("secrets.json"));
         Assert.DoesNotContain("s3cret", Stored("connections.json"));
 
-        // The editor opens with the stored password, so saving other edits keeps it.
+        // The editor opens with the stored password, so saving other edits keeps it; so does
+        // choosing the connection in the list while another one is being edited.
         vm.Selected = saved;
         vm.EditCommand.Execute(null);
+        Assert.Equal("s3cret", vm.Editable!.Password);
+        vm.Selected = vm.Connections.Single(c => c.Name == "Example");
+        vm.Selected = saved;
         Assert.Equal("s3cret", vm.Editable!.Password);
         (vm.Editable.Domain, vm.Editable.Notes) = ("LAB", "moved");
         Assert.True(await vm.SavePendingEditsAsync());
@@ -141,6 +149,9 @@ public class LocalWorkspaceTests
         vm.Editable!.Password = "s3cret";
         await vm.SavePendingEditsAsync();
         Assert.True(vm.HasStoredPassword);
+        // With nothing being edited, saving pending edits leaves the stored password alone.
+        Assert.True(await vm.SavePendingEditsAsync());
+        Assert.Contains("s3cret", Stored("secrets.json"));
 
         vm.ForgetPasswordCommand.Execute(null);
         await Until(() => !vm.HasStoredPassword);
