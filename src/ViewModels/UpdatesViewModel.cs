@@ -50,7 +50,8 @@ public sealed class UpdatesViewModel : INotifyPropertyChanged
         catch
         {
             _notice = null;
-            Message = "";
+            // A manual check says it failed, as the service does for its own failures.
+            Message = manual ? "Could not check for updates. Your installed software can still be used normally." : "";
         }
         finally { IsBusy = false; Changed(); }
     }
