@@ -89,13 +89,6 @@ public sealed class SqlAuthService : IAuthService
             return new AuthChallengeResult(false, "Invalid credentials or temporary password expired. Ask an administrator for recovery.", false, false);
         }
 
-        // An account without a stored hash has no password to match, so it is refused like a wrong
-        // one.
-        if (!hasPasswordHash)
-        {
-            return new AuthChallengeResult(false, "Invalid email or password.", false, false);
-        }
-
         if (hasPasswordHash)
         {
             if (!PasswordUtility.VerifyPassword(password, user.PasswordSalt!, user.PasswordHash!, out var usedLegacyHash))
@@ -111,6 +104,12 @@ public sealed class SqlAuthService : IAuthService
                 (user.PasswordHash, user.PasswordSalt) = PasswordUtility.HashPassword(password);
                 await ctx.SaveChangesAsync(ct);
             }
+        }
+        else
+        {
+            // An account without a stored hash has no password to match, so it is refused like a
+            // wrong one.
+            return new AuthChallengeResult(false, "Invalid email or password.", false, false);
         }
 
         await passwordTransaction.CommitAsync(ct);

@@ -171,12 +171,9 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             if (_selected != null)
                 _selected.PropertyChanged += OnSelectedChanged;
 
-            ConnectionEdit? edit = value == null ? null : ConnectionEdit.From(value);
             // A row chosen while editing gets its stored password as BeginEdit gives it, or saving
             // would delete it.
-            if (IsEditing && edit != null && !_auth.IsEnabled && _secretStore.Get(CredKeyFor(value!)) is { } stored)
-                edit.Password = stored.Password;
-            Editable = edit;
+            Editable = value == null ? null : IsEditing ? EditWithStoredPassword(value) : ConnectionEdit.From(value);
             OnChanged(nameof(Selected));
             OnChanged(nameof(ShowHint));
             RefreshStoredCredentialStatus();
@@ -547,14 +544,21 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         _previousSelection = existing;
         _pendingNewConnection = null;
 
-        var edit = ConnectionEdit.From(existing);
-        // The stored password fills the editor, so a save without retyping it keeps it and
-        // clearing it removes it.
-        if (!_auth.IsEnabled && _secretStore.Get(CredKeyFor(existing)) is { } stored)
-            edit.Password = stored.Password;
-        Editable = edit;
+        Editable = EditWithStoredPassword(existing);
         IsEditing = true;
         UpdateCommandStates();
+    }
+
+    /// <summary>
+    /// The stored password fills the editor, so a save without retyping it keeps it and clearing
+    /// it removes it.
+    /// </summary>
+    private ConnectionEdit EditWithStoredPassword(Connection existing)
+    {
+        var edit = ConnectionEdit.From(existing);
+        if (!_auth.IsEnabled && _secretStore.Get(CredKeyFor(existing)) is { } stored)
+            edit.Password = stored.Password;
+        return edit;
     }
 
     /// <summary>Cancel inline editing and discard changes.</summary>
