@@ -180,7 +180,7 @@ public sealed class ServerAdminService : IAdminService
 
     public async Task<ConnectionSaveResult> SaveConnectionAsync(ConnectionEdit edit, CancellationToken ct)
     {
-        // The tenth positional value is always sent as null from this method.
+        // The edit holds no port, so Port is always sent as null from this method.
         ApiConnectionSaveRequest request = new(
             edit.Id,
             edit.GroupId,

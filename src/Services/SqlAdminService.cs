@@ -138,7 +138,7 @@ public sealed class SqlAdminService : IAdminService
             ? await _licenseAuthority.RefreshAsync(ct)
             : LicenseStatus.Unlicensed();
         // This check runs before any transaction or lock so that a request that will fail anyway
-        // does not hold the seat lock. It is repeated at 140 under the lock.
+        // does not hold the seat lock. It is repeated under the lock below.
         var preValidationError = LicenseUserPolicy.ValidateUserCreation(status, role);
         if (preValidationError != null) return new UserProvisionResult(false, preValidationError, null, null, null);
 
@@ -147,7 +147,7 @@ public sealed class SqlAdminService : IAdminService
         await using var ctx = CreateContext();
         // Serializable isolation plus the seat lock keeps two concurrent creations from both
         // taking the last free seat. The license status is fetched again under the lock because
-        // the pre-check at 131 may be stale.
+        // the pre-check above may be stale.
         await using var transaction = await ctx.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
 
         await LicenseSeatLock.AcquireAsync(ctx, ct);
@@ -293,7 +293,7 @@ public sealed class SqlAdminService : IAdminService
     public async Task<OperationResult> AssignLicenseAsync(Guid userId, bool assign, CancellationToken ct)
     {
         await EnsureInitializedAsync(ct);
-        // Status is needed only when assigning. It is read again under the seat lock at 273 before
+        // Status is needed only when assigning. It is read again under the seat lock below before
         // seats are counted.
         var status = assign ? await _licenseAuthority.RefreshAsync(ct) : null;
         await using var ctx = CreateContext();
@@ -309,7 +309,7 @@ public sealed class SqlAdminService : IAdminService
         if (user == null) return OperationResult.Fail("User not found.");
 
         // This can insert and save a default license row even when the request is a removal or is
-        // later rejected at 282.
+        // later rejected.
         var license = await EnsureLicenseAsync(ctx, ct);
         var assignment = await ctx.LicenseAssignments.FirstOrDefaultAsync(x => x.UserId == userId, ct);
 
@@ -480,7 +480,7 @@ public sealed class SqlAdminService : IAdminService
             return new ConnectionSaveResult(false, "Selected group not found.");
 
         // A null UseSharedCredentials comes from a client that does not know about shared
-        // credentials. Saving it would null the link at 470, so the edit is refused instead.
+        // credentials. Saving it would null the link below, so the edit is refused instead.
         if (entity.SharedCredentialId != null && edit.UseSharedCredentials == null)
             return new ConnectionSaveResult(
                 false,
@@ -522,7 +522,7 @@ public sealed class SqlAdminService : IAdminService
                                    entity.CredentialNonce is { Length: > 0 } &&
                                    entity.CredentialTag is { Length: > 0 };
         // A non-empty password forces RememberPassword on, so a newly typed password is always
-        // stored. Shared-credential connections still store nothing (487).
+        // stored. Shared-credential connections still store nothing.
         var clearPasswordRequested = !string.IsNullOrEmpty(edit.Password);
         if (clearPasswordRequested) edit.RememberPassword = true;
         var storeCredentials = !usesSharedCredential && edit.RememberPassword;
@@ -582,7 +582,7 @@ public sealed class SqlAdminService : IAdminService
         }
 
         // The reload picks up the RowVersion written by the database. That value is handed back so
-        // the client's next save passes the check at 436.
+        // the client's next save passes the row-version check above.
         await ctx.Entry(entity).ReloadAsync(ct);
         edit.Id = entity.Id;
         edit.RowVersion = entity.RowVersion;
