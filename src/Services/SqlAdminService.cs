@@ -518,18 +518,18 @@ public sealed class SqlAdminService : IAdminService
 
         entity.CredentialRef = null;
         if (isNew) entity.CreatedUtc = now;
-        var alreadyHasCredential = entity.CredentialCiphertext is { Length: > 0 } &&
+        var hasStoredCredentials = entity.CredentialCiphertext is { Length: > 0 } &&
                                    entity.CredentialNonce is { Length: > 0 } &&
                                    entity.CredentialTag is { Length: > 0 };
         // A non-empty password forces RememberPassword on, so a newly typed password is always
         // stored. Shared-credential connections still store nothing.
-        var clearPasswordRequested = !string.IsNullOrEmpty(edit.Password);
-        if (clearPasswordRequested) edit.RememberPassword = true;
+        var newPasswordGiven = !string.IsNullOrEmpty(edit.Password);
+        if (newPasswordGiven) edit.RememberPassword = true;
         var storeCredentials = !usesSharedCredential && edit.RememberPassword;
         PlainCredential? existing = null;
         // The stored credential is decrypted only when it is kept and no new password was given,
         // so ResolveForSave can carry the old password forward.
-        if (storeCredentials && alreadyHasCredential && !clearPasswordRequested)
+        if (storeCredentials && hasStoredCredentials && !newPasswordGiven)
         {
             var encrypted = new EncryptedCredential(
                 entity.CredentialCiphertext!,
@@ -552,7 +552,7 @@ public sealed class SqlAdminService : IAdminService
                 entity.CredentialNonce = encrypted.Nonce;
                 entity.CredentialTag = encrypted.Tag;
                 entity.CredentialKeyVersion = encrypted.KeyVersion;
-                alreadyHasCredential = true;
+                hasStoredCredentials = true;
             }
         }
         else
@@ -561,7 +561,7 @@ public sealed class SqlAdminService : IAdminService
             entity.CredentialNonce = null;
             entity.CredentialTag = null;
             entity.CredentialKeyVersion = null;
-            alreadyHasCredential = false;
+            hasStoredCredentials = false;
         }
 
         try
@@ -588,7 +588,7 @@ public sealed class SqlAdminService : IAdminService
         edit.RowVersion = entity.RowVersion;
         // The password is never echoed back to the client after a save.
         edit.Password = string.Empty;
-        edit.RememberPassword = storeCredentials && alreadyHasCredential;
+        edit.RememberPassword = storeCredentials && hasStoredCredentials;
 
         var groupName = await ctx.Groups.AsNoTracking()
             .Where(g => g.Id == entity.GroupId)
