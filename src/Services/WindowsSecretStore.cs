@@ -4,7 +4,7 @@ using Meziantou.Framework.Win32;
 
 namespace Cynovik.RemoteManager.Services;
 
-[SupportedOSPlatform("windows5.1.22383")]
+[SupportedOSPlatform("windows5.1.2600")]
 public sealed class WindowsSecretStore : ISecretStore
 {
     /// <summary>
