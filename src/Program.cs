@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using System.Net.Http;
 using Avalonia;
-using Avalonia.Controls.ApplicationLifetimes;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI.Avalonia;
 using Cynovik.RemoteManager.Models;

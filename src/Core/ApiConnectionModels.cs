@@ -1,5 +1,4 @@
 using System;
-using System.Buffers.Text;
 
 namespace Cynovik.RemoteManager.Core;
 

@@ -1,6 +1,3 @@
-using System.ComponentModel.DataAnnotations;
-using Cynovik.RemoteManager.Core;
-
 namespace Cynovik.RemoteManager.Core;
 
 public sealed record ApiSessionUser(

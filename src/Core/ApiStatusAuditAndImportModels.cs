@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Cynovik.RemoteManager.Core;
 
 public sealed record ApiUpdateInfo(string ServerVersion, string MinimumClientVersion, bool LicenseValid);

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Cynovik.RemoteManager.Core;
 using Cynovik.RemoteManager.Models;
 using Cynovik.RemoteManager.Services;
 

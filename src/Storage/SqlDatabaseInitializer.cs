@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Cynovik.RemoteManager.Models;
 
 namespace Cynovik.RemoteManager.Storage;
 
