@@ -201,46 +201,46 @@ public class App : Application
             var light = fluent.Palettes[ThemeVariant.Light];
             light.Accent = Avalonia.Media.Color.Parse(baseName switch
             {
-                "White / Blue" => "#1764C0",
-                "Amoebic" => "#62418F",
-                "High Contrast" => "#000080",
-                "Gruvbox" => "#AF3A03",
-                "Tokyo Night" => "#2E7DE9",
-                "Catppuccin" => "#8839EF",
-                "Solarized" => "#268BD2",
+                AppThemeNames.WhiteBlueName => "#1764C0",
+                AppThemeNames.AmoebicName => "#62418F",
+                AppThemeNames.HighContrastName => "#000080",
+                AppThemeNames.GruvboxName => "#AF3A03",
+                AppThemeNames.TokyoNightName => "#2E7DE9",
+                AppThemeNames.CatppuccinName => "#8839EF",
+                AppThemeNames.SolarizedName => "#268BD2",
                 _ => "#945800",
             });
             var dark = fluent.Palettes[ThemeVariant.Dark];
             dark.Accent = Avalonia.Media.Color.Parse(baseName switch
             {
-                "White / Blue" => "#69ABFF",
-                "Amoebic" => "#B695E0",
-                "High Contrast" => "#FFFF00",
-                "Gruvbox" => "#FE8019",
-                "Tokyo Night" => "#7AA2F7",
-                "Catppuccin" => "#CBA6F7",
-                "Solarized" => "#268BD2",
+                AppThemeNames.WhiteBlueName => "#69ABFF",
+                AppThemeNames.AmoebicName => "#B695E0",
+                AppThemeNames.HighContrastName => "#FFFF00",
+                AppThemeNames.GruvboxName => "#FE8019",
+                AppThemeNames.TokyoNightName => "#7AA2F7",
+                AppThemeNames.CatppuccinName => "#CBA6F7",
+                AppThemeNames.SolarizedName => "#268BD2",
                 _ => "#F5A623"
             });
         }
 
         RequestedThemeVariant = normalized switch
         {
-            "White / Blue" => AppThemes.WhiteBlue,
-            "White / Blue (Dark)" => AppThemes.WhiteBlueDark,
-            "Amoebic" => AppThemes.Amoebic,
-            "Amoebic (Light)" => AppThemes.AmoebicLight,
-            "High Contrast" => AppThemes.HighContrast,
-            "High Contrast (Light)" => AppThemes.HighContrastLight,
-            "Gruvbox (Light)" => AppThemes.GruvboxLight,
-            "Gruvbox (Dark)" => AppThemes.GruvboxDark,
-            "Tokyo Night (Light)" => AppThemes.TokyoNightLight,
-            "Tokyo Night (Dark)" => AppThemes.TokyoNightDark,
-            "Catppuccin (Light)" => AppThemes.CatppuccinLight,
-            "Catppuccin (Dark)" => AppThemes.CatppuccinDark,
-            "Solarized (Light)" => AppThemes.SolarizedLight,
-            "Solarized (Dark)" => AppThemes.SolarizedDark,
-            "Cynovik (Light)" => ThemeVariant.Light,
+            AppThemeNames.WhiteBlueName => AppThemes.WhiteBlue,
+            AppThemeNames.WhiteBlueDark => AppThemes.WhiteBlueDark,
+            AppThemeNames.AmoebicName => AppThemes.Amoebic,
+            AppThemeNames.AmoebicLight => AppThemes.AmoebicLight,
+            AppThemeNames.HighContrastName => AppThemes.HighContrast,
+            AppThemeNames.HighContrastLight => AppThemes.HighContrastLight,
+            AppThemeNames.GruvboxLight => AppThemes.GruvboxLight,
+            AppThemeNames.GruvboxDark => AppThemes.GruvboxDark,
+            AppThemeNames.TokyoNightLight => AppThemes.TokyoNightLight,
+            AppThemeNames.TokyoNightDark => AppThemes.TokyoNightDark,
+            AppThemeNames.CatppuccinLight => AppThemes.CatppuccinLight,
+            AppThemeNames.CatppuccinDark => AppThemes.CatppuccinDark,
+            AppThemeNames.SolarizedLight => AppThemes.SolarizedLight,
+            AppThemeNames.SolarizedDark => AppThemes.SolarizedDark,
+            AppThemeNames.CynovikLight => ThemeVariant.Light,
             _ => ThemeVariant.Dark
         };
     }
