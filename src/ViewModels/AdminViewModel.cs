@@ -1335,7 +1335,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         {
             // The QR image is only built for a non-blank URI; the setter disposes any previous
             // bitmap.
-            TotpQrBitmap = LoginViewModel.GenerateQrCodeStatic(result.TotpUri);
+            TotpQrBitmap = LoginViewModel.GenerateQrCode(result.TotpUri);
         }
 
         if (!string.IsNullOrWhiteSpace(result.TemporaryPassword))

@@ -1074,7 +1074,7 @@ public sealed class LoginViewModel : INotifyPropertyChanged, IDisposable
     /// Error correction level Q, 20 pixels per module, with quiet zones. A blank URI gives null,
     /// which clears the QR via the setter. The caller owns the returned bitmap.
     /// </summary>
-    internal static Bitmap GenerateQrCodeStatic(string uri)
+    internal static Bitmap GenerateQrCode(string uri)
     {
         if (string.IsNullOrWhiteSpace(uri))
         {
@@ -1115,7 +1115,7 @@ public sealed class LoginViewModel : INotifyPropertyChanged, IDisposable
     {
         TotpSetupSecret = secret;
         TotpSetupUri = uri ?? BuildTotpUri(Email, secret);
-        TotpSetupQr = GenerateQrCodeStatic(TotpSetupUri);
+        TotpSetupQr = GenerateQrCode(TotpSetupUri);
     }
 
     /// <summary>
