@@ -87,7 +87,7 @@ public sealed class RdmImportViewModel : INotifyPropertyChanged, IDisposable
             // Null until a successful response reports row-selection support, so the first preview
             // leaves inclusion to the server. After that, the excluded row numbers are sent in
             // ascending order.
-            IReadOnlyList<int>? selectedRows = _selectionInitialized
+            IReadOnlyList<int>? excludedRows = _selectionInitialized
                 ? _excluded.OrderBy(row => row).ToArray()
                 : null;
             var response = await _send(new(
@@ -95,7 +95,7 @@ public sealed class RdmImportViewModel : INotifyPropertyChanged, IDisposable
                 commit,
                 commit ? _preview?.ReviewToken : null,
                 _mappings.Values.OrderBy(m => m.ConnectionRow).ToArray(),
-                selectedRows), timeout.Token);
+                excludedRows), timeout.Token);
             HasCredentialMapping = response.SupportsCredentialMapping;
             HasRowSelection = response.SupportsRowSelection;
             // After each successful response, the server's Included flags replace local
