@@ -9,10 +9,10 @@ public sealed class RdmImportRowViewModel(
     IReadOnlyList<ApiRdmCredentialOption> options,
     string? selectedKey,
     bool canMap,
-    Action<RdmImportRowViewModel> changed,
+    Action<RdmImportRowViewModel> mappingChanged,
     Action<RdmImportRowViewModel>? selectionChanged = null) : INotifyPropertyChanged
 {
-    private readonly Action<RdmImportRowViewModel> _changed = changed;
+    private readonly Action<RdmImportRowViewModel> _mappingChanged = mappingChanged;
     private bool _included = row.Included;
     private readonly Action<RdmImportRowViewModel> _selectionChanged = selectionChanged ?? (_ => { });
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -41,12 +41,12 @@ public sealed class RdmImportRowViewModel(
         get => _selected ??= CredentialOptions.FirstOrDefault(o => o.Key == selectedKey) ?? CredentialOptions[0];
         set
         {
-            // Null and re-selecting the current option are ignored, so _changed fires only on a
-            // real change.
+            // Null and re-selecting the current option are ignored, so _mappingChanged fires only on
+            // a real change.
             if (value is null || value.Key == SelectedCredential.Key) return;
             _selected = value;
             PropertyChanged?.Invoke(this, new(nameof(SelectedCredential)));
-            _changed(this);
+            _mappingChanged(this);
         }
     }
 }
