@@ -20,13 +20,13 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
     private readonly IConfigService _cfg;
     private readonly StorageMode _initialMode;
     private readonly AppSettings _draft;
-    private string _savedDraft;
+    private string _savedPreferences;
     public bool LastSaveSucceeded { get; private set; }
     /// <summary>
     /// Compares only theme and launcher. Changes to mode, server address or trust never count as
     /// unsaved.
     /// </summary>
-    public bool HasUnsavedChanges => PreferencesSnapshot() != _savedDraft;
+    public bool HasUnsavedChanges => PreferencesSnapshot() != _savedPreferences;
 
     /// <summary>
     /// Snapshots compare by value, so changing a choice and changing it back reports no change.
@@ -87,7 +87,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         _draft.RemoteLauncher.Mac ??= LauncherSettings.CreateDefaultMac();
         // The baseline is taken after normalization and defaults so that these don't show as
         // unsaved changes.
-        _savedDraft = PreferencesSnapshot();
+        _savedPreferences = PreferencesSnapshot();
     }
 
     private readonly string _initialServer;
@@ -329,7 +329,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         }
         LastSaveSucceeded = true;
         // Re-baselines so HasUnsavedChanges turns false after a successful save.
-        _savedDraft = PreferencesSnapshot();
+        _savedPreferences = PreferencesSnapshot();
         OnChanged(nameof(HasUnsavedChanges));
         Status = "Preferences saved."; return true;
     }
