@@ -131,7 +131,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         }
     }
 
-    private static bool MatchesAssignmentFilter(string? text, string? filter)
+    private static bool MatchesFilter(string? text, string? filter)
     {
         // A null or blank filter matches everything, and the filter is trimmed before matching. A
         // null text never matches a non-blank filter.
@@ -140,16 +140,16 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
     }
 
     public IEnumerable<AdminUserItem> FilteredUsers => Users.Where(user =>
-        MatchesAssignmentFilter(user.Email, UserFilter) ||
-        MatchesAssignmentFilter(user.DisplayName, UserFilter));
+        MatchesFilter(user.Email, UserFilter) ||
+        MatchesFilter(user.DisplayName, UserFilter));
 
     public IEnumerable<UserConnectionAssignmentItem> FilteredUserConnectionOptions => UserConnectionOptions
         .Where(item =>
-            MatchesAssignmentFilter(item.Name, UserAssignmentConnectionFilter) ||
-            MatchesAssignmentFilter(item.GroupName, UserAssignmentConnectionFilter));
+            MatchesFilter(item.Name, UserAssignmentConnectionFilter) ||
+            MatchesFilter(item.GroupName, UserAssignmentConnectionFilter));
 
     public IEnumerable<UserConnectionAssignmentGroup> FilteredUserConnectionGroups => UserConnectionGroups
-        .Where(group => MatchesAssignmentFilter(group.Name, UserAssignmentGroupFilter));
+        .Where(group => MatchesFilter(group.Name, UserAssignmentGroupFilter));
 
     public string ConnectionFilter
     {
