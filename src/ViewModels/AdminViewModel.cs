@@ -78,8 +78,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
             // snapshot taken when the draft was assigned. Any property change that alters
             // serialization counts as a change; reverting every field to its old value counts as
             // none.
-            var current = System.Text.Json.JsonSerializer.Serialize(ConnectionDraft);
-            return current != _connectionBaseline;
+            return System.Text.Json.JsonSerializer.Serialize(ConnectionDraft) != _connectionBaseline;
         }
     }
 
@@ -569,7 +568,6 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         License = dashboard.License;
 
         var targetUserId = SelectedUser?.Id;
-        AdminUserItem? newUser;
         _refreshingUsers = true;
         try
         {
@@ -597,7 +595,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
 
         // The previous user is matched by id. If that user no longer exists, nothing is selected
         // rather than the first row; with no previous user, the first row is taken.
-        newUser = targetUserId is { } uid
+        var newUser = targetUserId is { } uid
             ? Users.FirstOrDefault(u => u.Id == uid)
             : Users.FirstOrDefault();
         // When the selection does not change, the setter would not reload assignments, so they are
