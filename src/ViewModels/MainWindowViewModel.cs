@@ -484,7 +484,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
                               || !string.IsNullOrEmpty(enteredPassword);
 
             // Blank fields keep the previous flag. Clearing it goes through ForgetPasswordAsync.
-            Selected.HasStoredCredentials = enteredAny ? true : previouslyStored;
+            Selected.HasStoredCredentials = enteredAny || previouslyStored;
         }
         else if (!string.IsNullOrEmpty(Selected.Password))
         {
@@ -581,7 +581,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         else if (Selected != null)
         {
             // ApplyTo was never called, so rebuilding from Selected discards the buffer.
-            Editable = Selected == null ? null : ConnectionEdit.From(Selected);
+            Editable = ConnectionEdit.From(Selected);
         }
         IsEditing = false;
         _previousSelection = null;
@@ -802,8 +802,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             return;
         }
 
-        string key = CredKeyFor(Selected);
-        HasStoredPassword = _secretStore.Get(key) != null;
+        HasStoredPassword = _secretStore.Get(CredKeyFor(Selected)) != null;
     }
 
     private async Task ForgetPasswordAsync()
@@ -866,8 +865,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     {
         // Based on loaded rows, so in server mode an empty server answer shows the message even to
         // admins.
-        bool required = IsAssignmentRestricted && Connections.Count == 0;
-        IsAssignmentRequired = required;
+        IsAssignmentRequired = IsAssignmentRestricted && Connections.Count == 0;
         OnChanged(nameof(AssignmentRequiredMessage));
     }
 
@@ -890,7 +888,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             return;
         }
 
-        await dialog!.ShowDialog(owner);
+        await dialog.ShowDialog(owner);
     }
 
     private string LoadLicenseInfo()
