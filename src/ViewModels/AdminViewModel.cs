@@ -78,8 +78,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
             // snapshot taken when the draft was assigned. Any property change that alters
             // serialization counts as a change; reverting every field to its old value counts as
             // none.
-            var current = System.Text.Json.JsonSerializer.Serialize(ConnectionDraft);
-            return current != _connectionBaseline;
+            return System.Text.Json.JsonSerializer.Serialize(ConnectionDraft) != _connectionBaseline;
         }
     }
 
@@ -131,7 +130,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         }
     }
 
-    private static bool MatchesAssignmentFilter(string? text, string? filter)
+    private static bool MatchesFilter(string? text, string? filter)
     {
         // A null or blank filter matches everything, and the filter is trimmed before matching. A
         // null text never matches a non-blank filter.
@@ -140,16 +139,16 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
     }
 
     public IEnumerable<AdminUserItem> FilteredUsers => Users.Where(user =>
-        MatchesAssignmentFilter(user.Email, UserFilter) ||
-        MatchesAssignmentFilter(user.DisplayName, UserFilter));
+        MatchesFilter(user.Email, UserFilter) ||
+        MatchesFilter(user.DisplayName, UserFilter));
 
     public IEnumerable<UserConnectionAssignmentItem> FilteredUserConnectionOptions => UserConnectionOptions
         .Where(item =>
-            MatchesAssignmentFilter(item.Name, UserAssignmentConnectionFilter) ||
-            MatchesAssignmentFilter(item.GroupName, UserAssignmentConnectionFilter));
+            MatchesFilter(item.Name, UserAssignmentConnectionFilter) ||
+            MatchesFilter(item.GroupName, UserAssignmentConnectionFilter));
 
     public IEnumerable<UserConnectionAssignmentGroup> FilteredUserConnectionGroups => UserConnectionGroups
-        .Where(group => MatchesAssignmentFilter(group.Name, UserAssignmentGroupFilter));
+        .Where(group => MatchesFilter(group.Name, UserAssignmentGroupFilter));
 
     public string ConnectionFilter
     {
@@ -569,7 +568,6 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         License = dashboard.License;
 
         var targetUserId = SelectedUser?.Id;
-        AdminUserItem? newUser;
         _refreshingUsers = true;
         try
         {
@@ -597,7 +595,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
 
         // The previous user is matched by id. If that user no longer exists, nothing is selected
         // rather than the first row; with no previous user, the first row is taken.
-        newUser = targetUserId is { } uid
+        var newUser = targetUserId is { } uid
             ? Users.FirstOrDefault(u => u.Id == uid)
             : Users.FirstOrDefault();
         // When the selection does not change, the setter would not reload assignments, so they are
@@ -1335,7 +1333,7 @@ public sealed class AdminViewModel : IDisposable, INotifyPropertyChanged
         {
             // The QR image is only built for a non-blank URI; the setter disposes any previous
             // bitmap.
-            TotpQrBitmap = LoginViewModel.GenerateQrCodeStatic(result.TotpUri);
+            TotpQrBitmap = LoginViewModel.GenerateQrCode(result.TotpUri);
         }
 
         if (!string.IsNullOrWhiteSpace(result.TemporaryPassword))
