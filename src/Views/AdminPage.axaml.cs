@@ -66,7 +66,8 @@ public partial class AdminPage : UserControl
 
     /// <summary>
     /// The user summary, the connection editor and the shared-credential list and editor are
-    /// built in code (AdminPage.2, .4 and .5); they go into the hosts and lists the markup names.
+    /// built in code (AdminPage.UserSummary, .ConnectionEditor and .Templates); they go into the
+    /// hosts and lists the markup names.
     /// The XamlClosure_3 builders do not use their service provider.
     /// </summary>
     private void FillBuiltParts()
