@@ -10,27 +10,27 @@ namespace Cynovik.RemoteManager.Views
 {
     public partial class AdminPage : UserControl
     {
-        private partial class XamlClosure_3
+        private partial class Templates
         {
             /// <summary>
             /// Bindings in these builders name properties as strings, so renaming a property on the
             /// bound model leaves the text blank rather than failing to compile.
             /// </summary>
-            public static object Build_6(System.IServiceProvider serviceProvider)
+            public static Control BuildGroupConnectionCount()
             {
                 var countText = new TextBlock();
                 countText.Bind(TextBlock.TextProperty, new Binding("Count"));
                 return countText;
             }
 
-            public static object Build_7(System.IServiceProvider serviceProvider)
+            public static Control BuildGroupItem()
             {
                 var nameText = new TextBlock();
                 nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
                 return nameText;
             }
 
-            public static object Build_8(System.IServiceProvider serviceProvider)
+            public static Control BuildCredentialItem()
             {
                 // Only the bottom edge is drawn, giving one separator line under each entry.
                 var border = new Border
@@ -65,14 +65,14 @@ namespace Cynovik.RemoteManager.Views
                 return border;
             }
 
-            public static object Build_10(System.IServiceProvider serviceProvider)
+            public static Control BuildCredentialUsageItem()
             {
                 var nameText = new TextBlock();
                 nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
                 return nameText;
             }
 
-            public static object Build_9(System.IServiceProvider serviceProvider)
+            public static Control BuildCredentialEditor()
             {
                 // Five rows, one per field, plus a fixed 90-pixel label column. Controls that
                 // never call Grid.SetRow stay in row 0, so the Name pair relies on that default.
@@ -178,7 +178,7 @@ namespace Cynovik.RemoteManager.Views
                 var usersList = new ItemsControl
                 {
                     Margin = new Thickness(0, 8, 0, 0),
-                    ItemTemplate = new FuncDataTemplate<SharedCredentialUsage>((_, _) => Build_10(serviceProvider) as Control)
+                    ItemTemplate = new FuncDataTemplate<SharedCredentialUsage>((_, _) => BuildCredentialUsageItem())
                 };
                 Grid.SetRow(usersList, 4);
                 Grid.SetColumn(usersList, 1);

@@ -68,20 +68,19 @@ public partial class AdminPage : UserControl
     /// The user summary, the connection editor and the shared-credential list and editor are
     /// built in code (AdminPage.UserSummary, .ConnectionEditor and .Templates); they go into the
     /// hosts and lists the markup names.
-    /// The XamlClosure_3 builders do not use their service provider.
     /// </summary>
     private void FillBuiltParts()
     {
         UserSummaryHost.Child = BuildUserSummary();
         ConnectionEditorHost.Child = BuildConnectionEditor();
-        CredentialEditorHost.Child = (Control)XamlClosure_3.Build_9(null!);
-        GroupList.ItemTemplate = new FuncDataTemplate<ProtectedCatalogueGroup>((_, _) => (Control)XamlClosure_3.Build_7(null!));
-        CredentialList.ItemTemplate = new FuncDataTemplate<ProtectedSharedCredentialSummary>((_, _) => (Control)XamlClosure_3.Build_8(null!));
+        CredentialEditorHost.Child = Templates.BuildCredentialEditor();
+        GroupList.ItemTemplate = new FuncDataTemplate<ProtectedCatalogueGroup>((_, _) => Templates.BuildGroupItem());
+        CredentialList.ItemTemplate = new FuncDataTemplate<ProtectedSharedCredentialSummary>((_, _) => Templates.BuildCredentialItem());
         // A group's box assigns or removes all its connections; a partly assigned group shows the
         // third state, and a click on it removes them all.
         UserGroupAssignments.ItemTemplate = new FuncDataTemplate<UserConnectionAssignmentGroup>((_, _) =>
         {
-            var count = (TextBlock)XamlClosure_3.Build_6(null!);
+            var count = Templates.BuildGroupConnectionCount();
             count.VerticalAlignment = VerticalAlignment.Center;
             count.Classes.Add("muted");
             return new StackPanel

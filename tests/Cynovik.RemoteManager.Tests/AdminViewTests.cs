@@ -61,7 +61,8 @@ public class AdminViewTests
         Shown(page, "GroupsTab", tabs);
         Assert.Contains("Servers", Texts(page.FindControl<ListBox>("GroupList")!));
 
-        // Shared credentials: the list (Build_8) and the editor with its users (Build_9, Build_10).
+        // Shared credentials: the list (BuildCredentialItem) and the editor with its users
+        // (BuildCredentialEditor, BuildCredentialUsageItem).
         Shown(page, "CredentialsTab", tabs);
         Assert.Contains("Used by 1 connections", Texts(page.FindControl<ListBox>("CredentialList")!));
         page.FindControl<ListBox>("CredentialList")!.SelectedIndex = 0;
