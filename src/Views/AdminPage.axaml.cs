@@ -7,27 +7,9 @@ using Avalonia.Platform.Storage;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using AvaloniaButton = global::Avalonia.Controls.Button;
-using AvaloniaListBox = global::Avalonia.Controls.ListBox;
-using ProtectedCatalogueGroup = Cynovik.RemoteManager.Models.Group;
-using ProtectedSharedCredentialSummary = Cynovik.RemoteManager.Models.SharedCredentialSummary;
-using RemoteManagerConnectionSummary = Cynovik.RemoteManager.Services.ConnectionSummary;
-using RemoteManagerConnectionSaveResult = Cynovik.RemoteManager.Services.ConnectionSaveResult;
-using RemoteManagerOperationResult = Cynovik.RemoteManager.Services.OperationResult;
-using RdmImportFailurePolicy = Cynovik.RemoteManager.Services.RdmImportFailurePolicy;
-using RdmImportStage = Cynovik.RemoteManager.Services.RdmImportStage;
-using RemoteManagerConnectionCloneResult = Cynovik.RemoteManager.Services.ConnectionCloneResult;
-using RdmImporter = Cynovik.RemoteManager.ViewModels.RdmImportViewModel;
-using RemoteManagerUserProvisionResult = Cynovik.RemoteManager.Services.UserProvisionResult;
-using RemoteManagerCreateUserDialog = Cynovik.RemoteManager.Views.CreateUserDialog;
-using RemoteManagerCreateUserDialogResult = Cynovik.RemoteManager.Views.CreateUserDialogResult;
-using RemoteManagerAdminViewModel = Cynovik.RemoteManager.ViewModels.AdminViewModel;
-using RemoteManagerConnectionCloneDialog = Cynovik.RemoteManager.Views.ConnectionCloneDialog;
-using RemoteManagerConnectionCloneDialogResult = Cynovik.RemoteManager.Views.ConnectionCloneDialogResult;
-using RemoteManagerAdminUserItem = Cynovik.RemoteManager.ViewModels.AdminUserItem;
-using UserConnectionAssignmentGroup = Cynovik.RemoteManager.ViewModels.UserConnectionAssignmentGroup;
-using RemoteManagerConnectionUserAssignments = Cynovik.RemoteManager.Services.ConnectionUserAssignments;
-using RemoteManagerConnectionUserAssignmentsDialog = Cynovik.RemoteManager.Views.ConnectionUserAssignmentsDialog;
+using Cynovik.RemoteManager.Models;
+using Cynovik.RemoteManager.Services;
+using Cynovik.RemoteManager.ViewModels;
 
 namespace Cynovik.RemoteManager.Views;
 
@@ -38,14 +20,14 @@ using System;
 
 public partial class AdminPage : UserControl
 {
-    private readonly RemoteManagerAdminViewModel _vm;
+    private readonly AdminViewModel _vm;
     private readonly Cynovik.RemoteManager.Services.IUiDialogs _dialogs;
 
     // Keep design-time and runtime construction distinct: Avalonia commonly
     // uses a parameterless constructor while generating/rendering partial XAML.
     [Obsolete("For XAML designer only.")]
     public AdminPage() : this(
-        new RemoteManagerAdminViewModel(
+        new AdminViewModel(
             new Cynovik.RemoteManager.Services.NullAdminService(),
             new Cynovik.RemoteManager.Storage.LocalStorageProvider(new Cynovik.RemoteManager.Storage.JsonLocalStore()),
             new Cynovik.RemoteManager.Services.NullLicenseAuthority()),
@@ -53,7 +35,7 @@ public partial class AdminPage : UserControl
     {
     }
 
-    public AdminPage(RemoteManagerAdminViewModel vm, Cynovik.RemoteManager.Services.IUiDialogs dialogs)
+    public AdminPage(AdminViewModel vm, Cynovik.RemoteManager.Services.IUiDialogs dialogs)
     {
         InitializeComponent();
         FillBuiltParts();
@@ -62,7 +44,7 @@ public partial class AdminPage : UserControl
         DataContext = _vm;
     }
 
-    public RemoteManagerAdminViewModel ViewModel => _vm;
+    public AdminViewModel ViewModel => _vm;
 
     /// <summary>
     /// The user summary, the connection editor and the shared-credential list and editor are
@@ -74,8 +56,8 @@ public partial class AdminPage : UserControl
         UserSummaryHost.Child = BuildUserSummary();
         ConnectionEditorHost.Child = BuildConnectionEditor();
         CredentialEditorHost.Child = Templates.BuildCredentialEditor();
-        GroupList.ItemTemplate = new FuncDataTemplate<ProtectedCatalogueGroup>((_, _) => Templates.BuildGroupItem());
-        CredentialList.ItemTemplate = new FuncDataTemplate<ProtectedSharedCredentialSummary>((_, _) => Templates.BuildCredentialItem());
+        GroupList.ItemTemplate = new FuncDataTemplate<Group>((_, _) => Templates.BuildGroupItem());
+        CredentialList.ItemTemplate = new FuncDataTemplate<SharedCredentialSummary>((_, _) => Templates.BuildCredentialItem());
         // A group's box assigns or removes all its connections; a partly assigned group shows the
         // third state, and a click on it removes them all.
         UserGroupAssignments.ItemTemplate = new FuncDataTemplate<UserConnectionAssignmentGroup>((_, _) =>
@@ -136,19 +118,19 @@ public partial class AdminPage : UserControl
         // The view model is updated only when the selected item has the expected type. A cleared
         // list selection (null) leaves the previous selection in place, and the same holds for the
         // group and credential handlers below.
-        if (sender is AvaloniaListBox list && list.SelectedItem is RemoteManagerConnectionSummary selected)
+        if (sender is ListBox list && list.SelectedItem is ConnectionSummary selected)
             _vm.SelectedConnection = selected;
     }
 
     private void OnGroupSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (sender is AvaloniaListBox list && list.SelectedItem is ProtectedCatalogueGroup group)
+        if (sender is ListBox list && list.SelectedItem is Group group)
             _vm.SelectedGroup = group;
     }
 
     private void OnCredentialSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (sender is AvaloniaListBox list && list.SelectedItem is ProtectedSharedCredentialSummary selected)
+        if (sender is ListBox list && list.SelectedItem is SharedCredentialSummary selected)
             _vm.Credentials.Selected = selected;
     }
 
@@ -169,9 +151,9 @@ public partial class AdminPage : UserControl
         await _vm.Credentials.DeleteAsync();
     }
 
-    private RemoteManagerAdminUserItem? CurrentUser => _vm.SelectedUser;
+    private AdminUserItem? CurrentUser => _vm.SelectedUser;
 
-    private ProtectedCatalogueGroup? CurrentGroup => _vm.SelectedGroup;
+    private Group? CurrentGroup => _vm.SelectedGroup;
 
     /// <summary>
     /// Import ends by reloading the catalogue, so it is refused while edits are pending, and the
@@ -180,7 +162,7 @@ public partial class AdminPage : UserControl
     /// </summary>
     private async void OnImportRdm(object? sender, RoutedEventArgs e)
     {
-        if (sender is not AvaloniaButton button || !_vm.SupportsRdmImport) return;
+        if (sender is not Button button || !_vm.SupportsRdmImport) return;
         if (_vm.HasUnsavedChanges)
         {
             await _dialogs.AlertAsync("Import connections", "Save or cancel your current edits before importing connections.");
@@ -207,13 +189,13 @@ public partial class AdminPage : UserControl
             if (files.Count != 1) return;
 
             stage = RdmImportStage.OpenFile;
-            RdmImporter import;
+            RdmImportViewModel import;
             // The file stream is disposed as soon as the importer has read it. The importer itself
             // stays alive until the preview dialog closes, and is disposed after that.
             using (var input = await files[0].OpenReadAsync())
             {
                 stage = RdmImportStage.ReadFile;
-                import = await RdmImporter.FromStreamAsync(input, _vm.ImportRdmAsync);
+                import = await RdmImportViewModel.FromStreamAsync(input, _vm.ImportRdmAsync);
             }
             using (import)
             {
@@ -294,9 +276,9 @@ public partial class AdminPage : UserControl
 
     private async void OnAddUser(object? sender, RoutedEventArgs e)
     {
-        var dlg = new RemoteManagerCreateUserDialog();
+        var dlg = new CreateUserDialog();
 
-        var result = await dlg.ShowDialog<RemoteManagerCreateUserDialogResult?>(Owner);
+        var result = await dlg.ShowDialog<CreateUserDialogResult?>(Owner);
         if (result is null) return;
 
         var createResult = await _vm.CreateUserAsync(result.Email, result.DisplayName, result.Role, result.AssignLicense, CancellationToken.None);
@@ -389,10 +371,10 @@ public partial class AdminPage : UserControl
             return;
         }
 
-        var dlg = new RemoteManagerConnectionCloneDialog();
+        var dlg = new ConnectionCloneDialog();
         dlg.Load(connection, _vm.Users);
 
-        var result = await dlg.ShowDialog<RemoteManagerConnectionCloneDialogResult?>(Owner);
+        var result = await dlg.ShowDialog<ConnectionCloneDialogResult?>(Owner);
         if (result is null) return;
 
         try
@@ -471,7 +453,7 @@ public partial class AdminPage : UserControl
         // Always fetch fresh assignment state from the server before opening, so the dialog
         // can never contradict the edit-panel display or drift after connection switches
         var fresh = await _vm.GetConnectionUserAssignmentsAsync(selected.Id);
-        var dlg = new RemoteManagerConnectionUserAssignmentsDialog();
+        var dlg = new ConnectionUserAssignmentsDialog();
         dlg.Load(fresh.Users, fresh.AssignedUserIds);
 
         var result = await dlg.ShowDialog<List<Guid>?>(Owner);
@@ -506,7 +488,7 @@ public partial class AdminPage : UserControl
 
         // The button is disabled only when the sender really is a Button. The finally block checks
         // the sender again before re-enabling it.
-        if (sender is AvaloniaButton importButton) importButton.IsEnabled = false;
+        if (sender is Button importButton) importButton.IsEnabled = false;
         try
         {
             var result = await _vm.ImportLicenseAsync(path);
@@ -524,7 +506,7 @@ public partial class AdminPage : UserControl
         }
         finally
         {
-            if (sender is AvaloniaButton enabledButton) enabledButton.IsEnabled = true;
+            if (sender is Button enabledButton) enabledButton.IsEnabled = true;
         }
     }
 }
