@@ -4,7 +4,7 @@ using Avalonia.Media;
 
 namespace Cynovik.RemoteManager.Views;
 
-/// <summary>Fenêtre de message simple.</summary>
+/// <summary>A simple message window.</summary>
 public partial class AlertDialog : Window
 {
     public string Message { get; }
