@@ -33,8 +33,6 @@ public partial class ConnectionUserAssignmentsDialog : Window
 
     private void OnSave(object? sender, RoutedEventArgs e)
     {
-        var selected = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-            System.Linq.Enumerable.Where(Items, u => u.IsSelected), u => u.Id));
-        Close(selected);
+        Close(Items.Where(u => u.IsSelected).Select(u => u.Id).ToList());
     }
 }
