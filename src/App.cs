@@ -94,14 +94,15 @@ public class App : Application
         {
             var config = _sp.GetRequiredService<IConfigService>();
             var settings = new SettingsViewModel(config, null);
+            var dialogs = new UiDialogs(owner);
             bool imported;
             // As with an import from Settings, the stream is closed before the file is deleted.
             using (var stream = File.OpenRead(path))
                 imported = await ConnectionImport.ReviewAsync(
                     stream,
                     settings,
-                    new UiDialogs(owner));
-            if (imported) await ConnectionImport.DeleteImportedAsync(() => Task.Run(() => File.Delete(path)), new UiDialogs(owner));
+                    dialogs);
+            if (imported) await ConnectionImport.DeleteImportedAsync(() => Task.Run(() => File.Delete(path)), dialogs);
             if (imported
                 && await WorkspaceTransition.ConnectAsync(owner, settings))
             {
